@@ -8,7 +8,7 @@ namespace DorsaRo
     /// <summary>Dungeons miticas: chave de bioma que cai de chefe, corrida escalada por nivel e reliquias de recompensa.</summary>
     [BepInPlugin(PluginId, PluginName, PluginVersion)]
     // Soft dependency: carrega antes se o jogador tiver o mod; sem ele, o modo funciona sozinho.
-    [BepInDependency("com.examplemaker.valheimmmo", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Compat.Fenvelor.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     // Soft dependency: carrega antes do Adagas Cruzadas quando ele esta instalado.
     [BepInDependency("com.mayhem.adagascruzadas", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
@@ -73,7 +73,7 @@ namespace DorsaRo
         {
             // The null check covers the case where Awake never ran or failed before the Harmony
             // instance was created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginId);
         }
     }
 }

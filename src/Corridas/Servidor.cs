@@ -11,7 +11,7 @@ namespace DorsaRo.Corridas
     ///
     /// PERSISTENCIA e em arquivo proprio por mundo, NAO no save de mundo: um arquivo de
     /// texto pequeno, regravado por inteiro a cada mudanca.</summary>
-    internal static class Servidor
+    internal static class Servidor_
     {
         internal static readonly List<Corrida> Ativas = new List<Corrida>();
         static readonly Dictionary<string, int>  Melhor   = new Dictionary<string, int>();

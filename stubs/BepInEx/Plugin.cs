@@ -1,0 +1,92 @@
+// Stand-in for the BepInEx loader (BepInEx): plug-in attributes, base class, plug-in info and paths.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            // Like the loader: an unparsable version is kept as null, not an error.
+            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        [Flags]
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+    }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
+        public string Location { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+        internal Type Type;
+
+        internal static PluginInfo For(Type t)
+        {
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
+            if (meta == null) return null;
+            return new PluginInfo
+            {
+                Metadata = meta,
+                Dependencies = (BepInDependency[])Attribute.GetCustomAttributes(t, typeof(BepInDependency), true),
+                Location = t.Assembly.Location,
+                Type = t,
+            };
+        }
+
+        public override string ToString() => Metadata.Name + " " + Metadata.Version;
+    }
+
+    public static class Paths
+    {
+        public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+        public static string PluginPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "plugins");
+    }
+
+    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    {
+        public PluginInfo Info { get; }
+        public ConfigFile Config { get; }
+        protected ManualLogSource Logger { get; }
+
+        protected BaseUnityPlugin()
+        {
+            var t = GetType();
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin))
+                ?? throw new InvalidOperationException("Plugin type " + t.FullName + " has no BepInPlugin attribute.");
+            // The chainloader registers the info before adding the component; reuse it so Info.Instance is this.
+            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) || info.Type != t) info = PluginInfo.For(t);
+            info.Instance = this;
+            Info = info;
+            Logger = BepInEx.Logging.Logger.CreateLogSource(info.Metadata.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false, info.Metadata);
+        }
+    }
+}

@@ -1,0 +1,262 @@
+// Stand-in for the Unity engine (UnityEngine): objects, game objects, components, attributes and logging.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum FindObjectsSortMode { None, InstanceID }
+
+    public class Object
+    {
+        static int s_next;
+        internal int _id;
+        internal bool _destroyed;
+        string _name = "";
+
+        public Object() { _id = NextId(); }
+        internal static int NextId() => ++s_next;
+        internal static bool Alive(Object o) => o is not null && !o._destroyed;
+
+        public virtual string name { get => _name; set => _name = value; }
+        public int GetInstanceID() => _id;
+        public override string ToString() => Alive(this) ? name + " (" + GetType().FullName + ")" : "null";
+        public override bool Equals(object o) => o is Object x ? this == x : o == null && !Alive(this);
+        public override int GetHashCode() => _id;
+
+        // A destroyed object compares equal to null, as in Unity.
+        public static bool operator ==(Object a, Object b)
+        {
+            bool x = Alive(a), y = Alive(b);
+            return x && y ? ReferenceEquals(a, b) : x == y;
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => Alive(o);
+
+        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, false, default, default);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false, false, default, default);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Clone(original, parent, worldPositionStays, false, default, default);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, false, true, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, false, true, position, rotation);
+
+        // Unlike Unity (end of frame), Destroy takes effect immediately; only the timed overload waits.
+        public static void Destroy(Object obj) => DestroyImmediate(obj);
+        public static void Destroy(Object obj, float t) { if (t <= 0f) DestroyImmediate(obj); else EngineLoop.Later(obj, t); }
+        public static void DestroyImmediate(Object obj)
+        {
+            if (!Alive(obj)) return;
+            if (obj is GameObject g) g.Kill();
+            else if (obj is Transform) Debug.LogError("Can't destroy Transform component of '" + obj.name + "'.");
+            else if (obj is Component c) c.Kill();
+            else obj._destroyed = true;
+        }
+
+        // Only a marker here: there are no scene loads.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject g = target as GameObject ?? (target as Component)?.gameObject;
+            if (g != null) g._keep = true;
+        }
+
+        // Live objects/components on GameObjects active in the hierarchy (inactive ones are excluded).
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+        {
+            var r = new List<T>();
+            foreach (GameObject g in GameObject.All.ToArray())
+            {
+                if (!g.activeInHierarchy) continue;
+                if (g is T gt) r.Add(gt);
+                else r.AddRange(g._comps.OfType<T>());
+            }
+            if (sortMode == FindObjectsSortMode.InstanceID) r.Sort((a, b) => a._id.CompareTo(b._id));
+            return r.ToArray();
+        }
+
+        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal static readonly List<GameObject> All = new List<GameObject>();
+        internal readonly List<Component> _comps = new List<Component>();
+        internal bool _active = true, _dying, _keep;
+        readonly Transform _t;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            _t = new Transform();
+            Add(_t);
+            All.Add(this);
+            foreach (Type t in components) AddComponent(t);
+        }
+
+        public Transform transform => _t;
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool CompareTag(string t) => tag == t;
+        public bool activeSelf => _active;
+        public bool activeInHierarchy => _active && !_destroyed && (_t._parent is null || _t._parent.gameObject.activeInHierarchy);
+
+        public void SetActive(bool value)
+        {
+            if (_active == value) return;
+            _active = value;
+            Wake(this);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            if (type == typeof(Transform)) return _t;
+            var c = (Component)Activator.CreateInstance(type, true);
+            Add(c);
+            if (c is MonoBehaviour) Wake(this);
+            return c;
+        }
+
+        internal void Add(Component c)
+        {
+            c._go = this;
+            _comps.Add(c);
+            if (c is MonoBehaviour m) EngineLoop.Behaviours.Add(m);
+        }
+
+        // Awake for behaviours not yet awoken, on this object and its children, when active in the hierarchy.
+        internal static void Wake(GameObject g)
+        {
+            if (!g.activeInHierarchy) return;
+            foreach (Component c in g._comps.ToArray())
+                if (c is MonoBehaviour m && !m._awoken && !m._destroyed && g.activeInHierarchy)
+                {
+                    m._awoken = true;
+                    EngineLoop.Call(m, EngineLoop.Hook.Awake);
+                }
+            foreach (Transform ch in g._t._children.ToArray()) Wake(ch.gameObject);
+        }
+
+        internal void Kill()
+        {
+            if (_dying) return;
+            _dying = true;
+            foreach (Component c in _comps.ToArray()) (c as MonoBehaviour)?.Die();
+            foreach (Transform ch in _t._children.ToArray()) ch.gameObject.Kill();
+            foreach (Component c in _comps) c._destroyed = true;
+            _comps.Clear();
+            _t.Attach(null);
+            _destroyed = true;
+            All.Remove(this);
+        }
+
+        public Component GetComponent(Type type) => _comps.FirstOrDefault(c => type.IsInstanceOfType(c) && !c._destroyed);
+        public T GetComponent<T>() => GetComponent(typeof(T)) is T r ? r : default;
+        public T[] GetComponents<T>() => _comps.OfType<T>().ToArray();
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var l = new List<T>();
+            Collect(l, includeInactive);
+            return l.ToArray();
+        }
+        void Collect<T>(List<T> l, bool inactive)
+        {
+            if (!inactive && !activeInHierarchy) return;
+            l.AddRange(_comps.OfType<T>());
+            foreach (Transform ch in _t._children) ch.gameObject.Collect(l, inactive);
+        }
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = _t; t is not null; t = t._parent)
+                if ((includeInactive || t.gameObject.activeInHierarchy) && t.gameObject.GetComponent(typeof(T)) is T r) return r;
+            return default;
+        }
+
+        public static GameObject Find(string name) => All.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+    }
+
+    public class Component : Object
+    {
+        internal GameObject _go;
+        public GameObject gameObject => _go;
+        public Transform transform => _go?.transform;
+        public override string name { get => _go?.name; set { if (_go is not null) _go.name = value; } }
+        public string tag { get => _go.tag; set => _go.tag = value; }
+        public bool CompareTag(string t) => _go.CompareTag(t);
+
+        public Component GetComponent(Type type) => _go.GetComponent(type);
+        public T GetComponent<T>() => _go.GetComponent<T>();
+        public T[] GetComponents<T>() => _go.GetComponents<T>();
+        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
+
+        internal void Kill()
+        {
+            (this as MonoBehaviour)?.Die();
+            _destroyed = true;
+            _go?._comps.Remove(this);
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && _go is not null && _go.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool _awoken, _started, _dying;
+
+        public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
+        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
+        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
+        public void Invoke(string methodName, float time) => EngineLoop.Schedule(this, methodName, time, 0f);
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.Schedule(this, methodName, time, repeatRate);
+        public void CancelInvoke() => EngineLoop.Cancel(this, null);
+        public void CancelInvoke(string methodName) => EngineLoop.Cancel(this, methodName);
+        public bool IsInvoking() => EngineLoop.Pending(this, null);
+        public bool IsInvoking(string methodName) => EngineLoop.Pending(this, methodName);
+
+        // OnDestroy only for behaviours that had Awake, and only once.
+        internal void Die()
+        {
+            if (_dying) return;
+            _dying = true;
+            if (_awoken) EngineLoop.Call(this, EngineLoop.Hook.OnDestroy);
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
+    [AttributeUsage(AttributeTargets.Field)]
+    public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
+    [AttributeUsage(AttributeTargets.Field)]
+    public class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.Out.WriteLine(message);
+        public static void LogWarning(object message) => Console.Out.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
+    }
+
+    public static class Application
+    {
+        public static string persistentDataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "userdata");
+        public static bool isBatchMode => true;
+    }
+}
