@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public enum Faction
     {
@@ -92,7 +92,7 @@ public class Character : MonoBehaviour
     }
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     [NonSerialized] public ItemDrop.ItemData m_rightItem, m_leftItem, m_hiddenRightItem, m_hiddenLeftItem;
     [NonSerialized] public ItemDrop.ItemData m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem;
@@ -168,7 +168,7 @@ public class Humanoid : Character
 }
 
 [Serializable]
-public class Attack
+public partial class Attack
 {
     public float m_attackEitr;
     public float m_attackStamina = 10f;
@@ -199,7 +199,7 @@ public class Attack
     }
 }
 
-public class Skills : MonoBehaviour
+public partial class Skills : MonoBehaviour
 {
     public enum SkillType
     {
@@ -244,7 +244,7 @@ public class Skills : MonoBehaviour
     }
 }
 
-public class BaseAI : MonoBehaviour
+public partial class BaseAI : MonoBehaviour
 {
     [NonSerialized] public Character m_character;
 
@@ -258,7 +258,7 @@ public class BaseAI : MonoBehaviour
     }
 }
 
-public class MonsterAI : BaseAI
+public partial class MonsterAI : BaseAI
 {
     [NonSerialized] public Character m_targetCreature;
     public bool m_despawnInDay;
@@ -279,13 +279,13 @@ public class MonsterAI : BaseAI
     }
 }
 
-public class TombStone : MonoBehaviour
+public partial class TombStone : MonoBehaviour
 {
     public string m_ownerName = "";
     [NonSerialized] public Inventory m_inventory = new Inventory("Grave", 8, 4);
 }
 
-public class PlayerProfile
+public partial class PlayerProfile
 {
     public string m_playerName;
     private byte[] m_playerData;

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance { get; private set; }
     public bool m_respawnAfterDeath;
@@ -66,7 +66,7 @@ public class Game : MonoBehaviour
 }
 
 /// <summary>What the game does when a world starts: its managers, the item database, the scene and the local player.</summary>
-public static class GameHost
+public static partial class GameHost
 {
     public static string PlayerName = "Jogador";
 

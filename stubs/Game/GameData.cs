@@ -5,7 +5,7 @@ using System.Globalization;
 using System.IO;
 using UnityEngine;
 
-public static class GameData
+public static partial class GameData
 {
     public static readonly List<GameObject> Items = new List<GameObject>();
     public static readonly List<GameObject> Prefabs = new List<GameObject>();

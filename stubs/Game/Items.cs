@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     [Serializable]
     public class ItemData
@@ -169,7 +169,7 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-public class StatusEffect
+public partial class StatusEffect
 {
     public string name = "";
     public string m_name = "";
@@ -177,7 +177,7 @@ public class StatusEffect
     public int NameHash() => name.GetStableHashCode();
 }
 
-public class Localization
+public partial class Localization
 {
     public static Localization instance { get; } = new Localization();
     public readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
@@ -200,7 +200,7 @@ public class Localization
     }
 }
 
-public class Inventory
+public partial class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public string m_name;
@@ -356,7 +356,7 @@ public class Inventory
     }
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance { get; private set; }
     public List<GameObject> m_items = new List<GameObject>();
@@ -390,7 +390,7 @@ public class ObjectDB : MonoBehaviour
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
 }
 
-public class HitData
+public partial class HitData
 {
     [Serializable]
     public struct DamageTypes

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
@@ -153,7 +153,7 @@ public class Player : Humanoid
 }
 
 /// <summary>The models hung on a character for what it has equipped.</summary>
-public class VisEquipment : MonoBehaviour
+public partial class VisEquipment : MonoBehaviour
 {
     public Transform m_leftHand, m_rightHand, m_helmet, m_backShield, m_backMelee;
     [NonSerialized] private readonly Dictionary<ItemDrop.ItemData, List<GameObject>> m_attached = new Dictionary<ItemDrop.ItemData, List<GameObject>>();

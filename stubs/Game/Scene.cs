@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     /// <summary>The ZDO the next view to wake binds to (set while the scene builds an object for an existing ZDO).</summary>
     public static ZDO m_initZDO;
@@ -35,7 +35,7 @@ public class ZNetView : MonoBehaviour
     public void ResetZDO() => m_zdo = null;
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance { get; private set; }
     public List<GameObject> m_prefabs = new List<GameObject>();
@@ -110,7 +110,7 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-public static class Utils
+public static partial class Utils
 {
     /// <summary>The prefab name of an instance: the name without "(Clone)" and what follows.</summary>
     public static string GetPrefabName(string name)

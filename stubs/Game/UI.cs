@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Terminal : MonoBehaviour
+public partial class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
@@ -74,7 +74,7 @@ public class Terminal : MonoBehaviour
     }
 }
 
-public class Console : Terminal
+public partial class Console : Terminal
 {
     public static Console instance { get; private set; }
 
@@ -87,7 +87,7 @@ public class Console : Terminal
     public void Print(string text) => AddString(text);
 }
 
-public class MessageHud : MonoBehaviour
+public partial class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance { get; private set; }
@@ -102,7 +102,7 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-public class UITooltip : MonoBehaviour
+public partial class UITooltip : MonoBehaviour
 {
     [NonSerialized] public string m_topic = "", m_text = "";
     [NonSerialized] public Transform m_anchor;
@@ -115,7 +115,7 @@ public class UITooltip : MonoBehaviour
     }
 }
 
-public class InventoryGrid : MonoBehaviour
+public partial class InventoryGrid : MonoBehaviour
 {
     public Transform m_tooltipAnchor;
     [NonSerialized] public UITooltip m_tooltip;
@@ -131,7 +131,7 @@ public class InventoryGrid : MonoBehaviour
     }
 }
 
-public class InventoryGui : MonoBehaviour
+public partial class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance { get; private set; }
     [NonSerialized] public ItemDrop.ItemData m_craftUpgradeItem;

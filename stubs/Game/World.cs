@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public enum SpawnMode { Full, Client, Ghost }
 
@@ -41,7 +41,7 @@ public class ZoneSystem : MonoBehaviour
     }
 }
 
-public class EnvMan : MonoBehaviour
+public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance { get; private set; }
     public long m_dayLengthSec = 1800;
@@ -56,7 +56,7 @@ public class EnvMan : MonoBehaviour
     public void SkipTime(double seconds) => m_totalSeconds += seconds;
 }
 
-public class Room : MonoBehaviour
+public partial class Room : MonoBehaviour
 {
     [Flags]
     public enum Theme
@@ -70,7 +70,7 @@ public class Room : MonoBehaviour
     public Vector3 m_size = new Vector3(16f, 8f, 16f);
 }
 
-public class SoftReference<T> where T : UnityEngine.Object
+public partial class SoftReference<T> where T : UnityEngine.Object
 {
     private readonly T m_asset;
     private int m_loads;
@@ -80,7 +80,7 @@ public class SoftReference<T> where T : UnityEngine.Object
     public T Asset => m_loads > 0 ? m_asset : null;
 }
 
-public static class DungeonDB
+public static partial class DungeonDB
 {
     public class RoomData
     {
@@ -96,7 +96,7 @@ public static class DungeonDB
     public static RoomData GetRoom(int hash) => s_rooms.Find(r => r.Hash == hash);
 }
 
-public class DungeonGenerator : MonoBehaviour
+public partial class DungeonGenerator : MonoBehaviour
 {
     [Serializable] public class DoorDef { public GameObject m_prefab; }
 
@@ -196,7 +196,7 @@ public class DungeonGenerator : MonoBehaviour
     }
 }
 
-public class CreatureSpawner : MonoBehaviour
+public partial class CreatureSpawner : MonoBehaviour
 {
     public GameObject m_creaturePrefab;
     public bool m_setPatrolSpawnPoint = true;
@@ -217,18 +217,18 @@ public class CreatureSpawner : MonoBehaviour
     }
 }
 
-public class Teleport : MonoBehaviour
+public partial class Teleport : MonoBehaviour
 {
     public Teleport m_targetPoint;
     public Vector3 GetTeleportPoint() => transform.position + transform.forward;
 }
 
-public static class FileHelpers
+public static partial class FileHelpers
 {
     public enum FileSource { Auto, Local, Cloud, Legacy }
 }
 
-public static class SaveSystem
+public static partial class SaveSystem
 {
     /// <summary>The folder under which the game keeps its saves (set by the host).</summary>
     public static string m_root = Path.Combine(Environment.CurrentDirectory, "saves");
