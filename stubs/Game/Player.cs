@@ -138,6 +138,7 @@ public partial class Player : Humanoid
         m_inventory.Save(pkg);
         pkg.Write(m_customData.Count);
         foreach (KeyValuePair<string, string> kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        m_skills.Save(pkg);
     }
 
     public void Load(ZPackage pkg)
@@ -149,6 +150,7 @@ public partial class Player : Humanoid
         m_customData.Clear();
         n = pkg.ReadInt();
         for (int i = 0; i < n; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_skills.Load(pkg);
     }
 }
 
