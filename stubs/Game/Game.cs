@@ -86,12 +86,10 @@ public static partial class GameHost
         main.AddComponent<UITooltip>();
         main.AddComponent<InventoryGrid>();
 
-        GameObject dbgo = new GameObject("_ObjectDB");
-        dbgo.SetActive(false);
-        ObjectDB db = dbgo.AddComponent<ObjectDB>();
-        db.m_items.AddRange(GameData.Items);
-        db.m_StatusEffects.AddRange(GameData.StatusEffects);
-        dbgo.SetActive(true);
+        // The menu's item database wakes with the assets; the world's one then copies it, as when a world loads.
+        ObjectDB menu = NovoDb("_MenuObjectDB", true);
+        NovoDb("_ObjectDB", false).CopyOtherDB(menu);
+        UnityEngine.Object.Destroy(menu.gameObject);
 
         GameObject scenego = new GameObject("_ZNetScene");
         scenego.SetActive(false);
@@ -103,6 +101,16 @@ public static partial class GameHost
         new GameObject("_Console").AddComponent<Console>();
         new GameObject("_Game").AddComponent<Game>();
         for (int i = 0; i < 100 && Player.m_localPlayer == null; i++) EngineLoop.Step(0.1f);
+    }
+
+    private static ObjectDB NovoDb(string name, bool assets)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        ObjectDB db = go.AddComponent<ObjectDB>();
+        if (assets) { db.m_items.AddRange(GameData.Items); db.m_StatusEffects.AddRange(GameData.StatusEffects); }
+        go.SetActive(true);
+        return db;
     }
 
     /// <summary>A line typed in the game console.</summary>
