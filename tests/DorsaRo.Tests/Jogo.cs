@@ -20,7 +20,8 @@ namespace DorsaRo.Tests
             // Um valor ja no arquivo antes do carregamento.
             File.WriteAllText(ArquivoCfg, "[3 - Escala]\nRunMaxDays = 6\n");
             BepInEx.Logging.Logger.EchoToConsole = false;
-            Chainloader.LoadPlugins(new[] { typeof(Plugin).Assembly });
+            // Os tres plug-ins de uma vez: o loader poe o Fenvelor antes do DorsaRo.
+            Chainloader.LoadPlugins(new[] { typeof(Plugin).Assembly, typeof(Fenvelor.FenvelorPlugin).Assembly, typeof(AdagasCruzadas.AdagasPlugin).Assembly });
             GameHost.Start("Teste", Pasta);
         }
 
