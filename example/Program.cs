@@ -22,3 +22,4 @@ while ((linha = System.Console.ReadLine()) != null)
     GameHost.Frames(2f);
     relogio.Restart();
 }
+GameHost.Frames((float)relogio.Elapsed.TotalSeconds);
