@@ -40,6 +40,8 @@ public static partial class GameData
                 case "creature": Creature(c[1], f); break;
                 case "status": StatusEffects.Add(new StatusEffect { name = c[1], m_name = S(f, "name", c[1]) }); break;
                 case "child": Child(c[1], c[2], f); break;
+                case "room": Sala(c[1], f); break;
+                case "dungeon": Masmorra(c[1], f); break;
             }
         }
         Player();
