@@ -136,6 +136,13 @@ namespace DorsaRo.Tests
             Assert.Contains("Esta chave é da Montanha. Esta dungeon é da Terras Nebulosas.", Usa(montanha));
             Assert.Equal(2, Chaves.Chaves.Nivel(Chave(Bioma.Montanha)));
             Assert.Equal(3, Chaves.Chaves.Nivel(Chave(Bioma.Mistlands)));
+            // alguem (remoto) la dentro: o servidor recusa e a chave, que ja tinha saido, volta
+            ZNetPeer dentro = ZNet.instance.AddRemotePeer(7000, "Outra", "10.0.0.9", g.transform.position);
+            Assert.Contains("Outra ainda está dentro da dungeon.", Usa(chave));
+            ZNet.instance.Disconnect(dentro);
+            Assert.DoesNotContain(chave, Inv.GetAllItems());
+            chave = Chave(Bioma.Mistlands);
+            Assert.Equal(3, Chaves.Chaves.Nivel(chave));
 
             // coisas de jogador la dentro: uma tocha construida e um item largado
             Vector3 chegada = g.transform.position + new Vector3(2f, 0f, 38f);
@@ -164,6 +171,194 @@ namespace DorsaRo.Tests
             Assert.Equal(3, Encerra(r));
             ZNetScene.instance.Destroy(tocha.gameObject);
             ZNetScene.instance.Destroy(largado.gameObject);
+            Limpa(antes);
+        }
+
+        // J3: myth_aqui na entrada de DvergrTown lista as dungeons carregadas, com a distancia.
+        [Fact]
+        public void MythAquiListaAsDungeons()
+        {
+            Vai(Entrada("DvergrTown"));
+            int n0 = Console.instance.m_chatBuffer.Count;
+            _jogo.Digita("myth_aqui", 0.1f);
+            var linhas = Console.instance.m_chatBuffer.Skip(n0).ToList();
+            Assert.Contains(linhas, l => l.StartsWith("  DG_DvergrTown") && l.Contains("entrada=True") && l.Contains("Terras Nebulosas"));
+            Assert.Contains(linhas, l => l.StartsWith("  DG_Crypt") && l.Contains("entrada=False") && l.Contains("sem mitica"));
+            foreach (DungeonGenerator g in Object.FindObjectsByType<DungeonGenerator>(FindObjectsSortMode.None))
+                Assert.Contains(linhas, l => l.StartsWith($"  {g.name} a {Vector3.Distance(Eu.transform.position, g.transform.position):0} m"));
+            Vai(Game.instance.m_spawnPoint);
+        }
+
+        // J7: myth_chefe dentro da corrida traz o chefe 6 m a frente; fora, a resposta do servidor.
+        [Fact]
+        public void MythChefeTrazOChefe()
+        {
+            int n0 = Hud.Count;
+            _jogo.Digita("myth_chefe", 0.2f);
+            Assert.Contains("Nenhuma corrida mítica onde você está.", Hud.Skip(n0));
+            Corrida r = Comeca(2);
+            Vai(r.Entrada);
+            _jogo.Digita("myth_chefe", 0.2f);
+            Vector3 frente = Eu.transform.position + Eu.transform.forward * 6f + Vector3.up * 0.5f;
+            Assert.True(Vector3.Distance(frente, Obj(r.Chefe).transform.position) < 0.01f);
+            Encerra(r);
+        }
+
+        // J8: myth_encerrar dentro da corrida: a chave volta no mesmo nivel, a corrida some do servidor e do cliente.
+        [Fact]
+        public void MythEncerrarDevolveAChave()
+        {
+            Corrida r = Comeca(4);
+            Assert.Equal(4, Encerra(r));
+            Assert.DoesNotContain(r, Servidor_.Ativas);
+            Assert.Null(Cliente.Em(r.Pos));
+            int n0 = Console.instance.m_chatBuffer.Count;
+            _jogo.Digita("myth_estado", 0.2f);
+            Assert.Contains($"[Míticas] {Servidor_.Ativas.Count} corrida(s) ativa(s)", string.Join("\n", Console.instance.m_chatBuffer.Skip(n0)));
+            Assert.DoesNotContain("Terras Nebulosas +4", string.Join("\n", Console.instance.m_chatBuffer.Skip(n0)));
+        }
+
+        // J14: dentro da corrida os monstros escalam (vida, dano no jogador, faccao do chefe) e voltam ao fim; chefe do Fenvelor sai.
+        [Fact]
+        public void MonstrosEscalamNaCorrida()
+        {
+            Corrida r = Comeca(3);
+            Character Cria(string nome) => Object.Instantiate(ZNetScene.instance.GetPrefab(nome), r.Entrada + Vector3.right * 2f, Quaternion.identity).GetComponent<Character>();
+            Character seeker = Cria("Seeker"), dverger = Cria("Dverger"), fenvelor = Cria("Skeleton");
+            fenvelor.m_nview.GetZDO().Set("mmo_dboss", 1);
+            seeker.Damage(Golpe(100f));
+            GameHost.Frames(1f);
+            Assert.Equal(200f * Escala.Vida(3), seeker.GetMaxHealth(), 1);
+            Assert.Equal(100f * Escala.Vida(3), seeker.GetHealth(), 1);
+            Assert.True(fenvelor == null);
+            Character.Faction faccao = Obj(r.Chefe).m_faction;
+            Assert.Equal(faccao, seeker.m_faction);
+            Assert.Equal(faccao, dverger.m_faction);
+            float vida = Eu.GetHealth();
+            Eu.Damage(Golpe(10f, seeker));
+            Assert.Equal(10f * Escala.Dano(3), vida - Eu.GetHealth(), 2);
+            Eu.Heal(100f);
+
+            Encerra(r);
+            GameHost.Frames(2.5f);
+            Assert.Equal(200f, seeker.GetMaxHealth(), 1);
+            Assert.Equal(100f, seeker.GetHealth(), 1);
+            Assert.Equal(Character.Faction.Dverger, dverger.m_faction);
+            ZNetScene.instance.Destroy(seeker.gameObject);
+            ZNetScene.instance.Destroy(dverger.gameObject);
+        }
+
+        // J15: morte na corrida: sem lapide, itens ficam, renasce na entrada, uma vez; fora da corrida, a lapide do jogo.
+        [Fact]
+        public void MorteNaCorridaSemLapide()
+        {
+            int lapides = Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Length;
+            Corrida r = Comeca(2);
+            Vai(r.Entrada);
+            Inv.AddItem("Wood", 10, 1, 0, 0L, "");
+            Eu.Damage(Golpe(1e6f));
+            GameHost.Frames(5f);
+            Assert.Equal(lapides, Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Length);
+            Assert.Equal(10, Inv.CountItems("$item_wood"));
+            Assert.Equal(r.Entrada, Eu.transform.position);
+
+            Encerra(r);
+            Eu.Damage(Golpe(1e6f));
+            GameHost.Frames(5f);
+            TombStone lapide = Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Single(t => t.m_inventory.CountItems("$item_wood") == 10);
+            Assert.Equal(0, Inv.CountItems("$item_wood"));
+            Assert.Equal(Game.instance.m_spawnPoint, Eu.transform.position);
+            ZNetScene.instance.Destroy(lapide.gameObject);
+        }
+
+        // J16: o chefe mitico morre: ouro e reliquia para quem esta dentro, chave +1 para o dono, recorde no arquivo do mundo.
+        [Fact]
+        public void ChefeMortoConcluiACorrida()
+        {
+            var antes = Inv.GetAllItems().ToList();
+            int moedas = Inv.CountItems("$item_coins");
+            Corrida r = Comeca(3);
+            Vai(r.Entrada);
+            Obj(r.Chefe).Damage(Golpe(1e7f, Eu));
+            GameHost.Frames(0.5f);
+            if (!Compat.Fenvelor.Presente) Assert.Equal(moedas + Escala.Ouro(3), Inv.CountItems("$item_coins"));
+            Assert.Contains(Inv.GetAllItems(), i => Reliquia.Eh(i) && !antes.Contains(i));
+            Assert.Equal(4, Chaves.Chaves.Nivel(Chave(Bioma.Mistlands)));
+            Assert.DoesNotContain(r, Servidor_.Ativas);
+            Assert.Null(Cliente.Em(r.Pos));
+            Assert.Contains($"M\tlocal/{Eu.GetPlayerName()}\t{(int)Bioma.Mistlands}\t", File.ReadAllText(Arquivo));
+            Limpa(antes);
+            Vai(Game.instance.m_spawnPoint);
+        }
+
+        // J17: corrida abandonada (chefe sumiu apos 30 s, velha demais, chefe nunca registrado em 120 s): a chave volta no mesmo nivel,
+        // pendente se o dono saiu, entregue no proximo Myth_Ola.
+        [Fact]
+        public void CorridaAbandonadaDevolveAChave()
+        {
+            var antes = Inv.GetAllItems().ToList();
+            Corrida r = Comeca(2);
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(r.Chefe));
+            GameHost.Frames(20f);
+            Assert.Contains(r, Servidor_.Ativas);
+            GameHost.Frames(20f);
+            Assert.DoesNotContain(r, Servidor_.Ativas);
+            Assert.Equal(2, Chaves.Chaves.Nivel(Chave(Bioma.Mistlands)));
+            Limpa(antes);
+
+            r = Comeca(3);
+            EnvMan.instance.SkipTime((Cfg.RunMaxDays.Value + 1) * EnvMan.instance.m_dayLengthSec);
+            GameHost.Frames(10.5f);
+            Assert.DoesNotContain(r, Servidor_.Ativas);
+            Assert.Equal(3, Chaves.Chaves.Nivel(Chave(Bioma.Mistlands)));
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(r.Chefe));
+            Limpa(antes);
+            Vai(Game.instance.m_spawnPoint);
+
+            r = RemotoAtivaESai(7001, "Remoto");
+            EngineLoop.Run(110f, 0.5f);
+            Assert.Contains(r, Servidor_.Ativas);
+            EngineLoop.Run(20f, 0.5f);
+            Assert.DoesNotContain(r, Servidor_.Ativas);
+            Assert.Contains("P\t10.0.0.7/Remoto\t0\t2", File.ReadAllText(Arquivo));
+            object[] chave = Volta(7002, "Remoto").Single();
+            Assert.Equal(new object[] { (int)Bioma.Montanha, 2 }, chave.Take(2));
+            Assert.DoesNotContain("P\t10.0.0.7/Remoto", File.ReadAllText(Arquivo));
+        }
+
+        // J18: corridas, recordes e chaves pendentes vao para <mundo>.dorsaro.txt e voltam quando o mundo e carregado de novo; outro mundo comeca vazio.
+        [Fact]
+        public void EstadoPersisteNoArquivoDoMundo()
+        {
+            var antes = Inv.GetAllItems().ToList();
+            Corrida r = Comeca(2);
+            Vai(r.Entrada);
+            Obj(r.Chefe).Damage(Golpe(1e7f, Eu));
+            Limpa(antes);
+            r = Comeca(5);
+            Corrida remota = RemotoAtivaESai(7003, "Remota");
+            Vai(remota.Entrada);
+            _jogo.Digita("myth_encerrar", 0.2f);
+            string texto = File.ReadAllText(Arquivo);
+            Assert.Contains($"C\t{r.Gerador.UserID}\t{r.Gerador.ID}\t", texto);
+            Assert.Contains($"M\tlocal/{Eu.GetPlayerName()}\t{(int)Bioma.Mistlands}\t", texto);
+            Assert.Contains("P\t10.0.0.7/Remota\t0\t2", texto);
+
+            string mundo = ZNet.m_world;
+            ZNet.m_world = "Outro";
+            GameHost.Frames(10.5f);
+            Assert.Empty(Servidor_.Ativas);
+            ZNet.m_world = mundo;
+            GameHost.Frames(10.5f);
+            Corrida lida = Servidor_.Ativas.Single();
+            Assert.Equal((r.Gerador, r.Pos, r.Tamanho, r.Entrada, r.Bioma, r.Nivel, r.Dono, r.Chefe, r.DiaInicio),
+                (lida.Gerador, lida.Pos, lida.Tamanho, lida.Entrada, lida.Bioma, lida.Nivel, lida.Dono, lida.Chefe, lida.DiaInicio));
+            Assert.Equal(5, Encerra(lida));
+            texto = File.ReadAllText(Arquivo);
+            Assert.DoesNotContain("C\t", texto);
+            Assert.Contains($"M\tlocal/{Eu.GetPlayerName()}\t{(int)Bioma.Mistlands}\t", texto);
+            Assert.Contains("P\t10.0.0.7/Remota\t0\t2", texto);
+            Assert.Single(Volta(7004, "Remota"));
             Limpa(antes);
         }
     }
