@@ -66,7 +66,7 @@ public partial class Player : Humanoid
             if (item.m_equipped) UnequipItem(item); else EquipItem(item);
             return;
         }
-        if (!ConsumeItem(inventory, item)) Message(MessageHud.MessageType.Center, "Não dá para usar " + Localization.instance.Localize(item.m_shared.m_name) + ".");
+        ConsumeItem(inventory, item);
     }
 
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
