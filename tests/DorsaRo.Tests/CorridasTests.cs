@@ -277,11 +277,14 @@ namespace DorsaRo.Tests
         {
             var antes = Inv.GetAllItems().ToList();
             int moedas = Inv.CountItems("$item_coins");
+            Eu.m_customData.TryGetValue(ValheimMMO.Progression.KillXpNetwork.Bolsa, out string bolsa);
             Corrida r = Comeca(3);
             Vai(r.Entrada);
             Obj(r.Chefe).Damage(Golpe(1e7f, Eu));
             GameHost.Frames(0.5f);
-            if (!Compat.Fenvelor.Presente) Assert.Equal(moedas + Escala.Ouro(3), Inv.CountItems("$item_coins"));
+            // Com o Fenvelor carregado o ouro vai para a bolsa dele, nao em moedas.
+            Assert.Equal((bolsa == null ? 0 : int.Parse(bolsa)) + Escala.Ouro(3), int.Parse(Eu.m_customData[ValheimMMO.Progression.KillXpNetwork.Bolsa]));
+            Assert.Equal(moedas, Inv.CountItems("$item_coins"));
             Assert.Contains(Inv.GetAllItems(), i => Reliquia.Eh(i) && !antes.Contains(i));
             Assert.Equal(4, Chaves.Chaves.Nivel(Chave(Bioma.Mistlands)));
             Assert.DoesNotContain(r, Servidor_.Ativas);

@@ -132,44 +132,6 @@ namespace DorsaRo.Tests
             }
         }
 
-        // Ouro: a corrida concluida (chefe mitico morto) paga Escala.Ouro(nivel) na bolsa do Fenvelor, sem moedas.
-        [Fact]
-        public void ConclusaoPagaOuroDoFenvelor()
-        {
-            var p = Eu;
-            p.m_customData.TryGetValue(KillXpNetwork.Bolsa, out string antes);
-            int moedas = p.GetInventory().CountItems("$item_coins");
-            var gen = new ZDOID(1L, 999990u);
-            var corrida = new Corrida
-            {
-                Gerador = gen, Pos = p.transform.position, Bioma = Bioma.Norte, Nivel = 4,
-                Dono = Rede.IdDe(Rede.MeuId, out string nome), DonoNome = nome, DiaInicio = Dia.Hoje(),
-            };
-            Servidor_.Ativas.Add(corrida);
-            // O chefe desta corrida, marcado como o servidor marca o seu.
-            var chefe = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), p.transform.position + Vector3.forward * 5f, Quaternion.identity).GetComponent<Character>();
-            chefe.m_nview.GetZDO().Set(ChefeMitico.ZChefe, true);
-            chefe.m_nview.GetZDO().Set(ChefeMitico.ZGen, gen);
-            try
-            {
-                var hit = new HitData();
-                hit.m_damage.m_damage = 1e6f;
-                chefe.Damage(hit);
-                GameHost.Frames(1f);
-                Assert.DoesNotContain(corrida, Servidor_.Ativas);
-                Assert.Equal((antes == null ? 0 : int.Parse(antes)) + Escala.Ouro(4), int.Parse(p.m_customData[KillXpNetwork.Bolsa]));
-                Assert.Equal(moedas, p.GetInventory().CountItems("$item_coins"));
-                Assert.Contains(MessageHud.instance.m_messages, m => m.Contains("+4 concluída: " + Escala.Ouro(4)));
-            }
-            finally
-            {
-                Servidor_.Ativas.Remove(corrida);
-                if (antes == null) p.m_customData.Remove(KillXpNetwork.Bolsa); else p.m_customData[KillXpNetwork.Bolsa] = antes;
-                if (chefe != null) ZNetScene.instance.Destroy(chefe.gameObject);
-                TiraReliquiasEChaves();
-            }
-        }
-
         // Lentidao e Sangramento: o golpe da reliquia poe o efeito do Adagas Cruzadas em cerca de metade dos golpes.
         [Fact]
         public void LentidaoESangramentoNoGolpe()
