@@ -278,14 +278,25 @@ namespace DorsaRo.Tests
             var antes = Inv.GetAllItems().ToList();
             int moedas = Inv.CountItems("$item_coins");
             Eu.m_customData.TryGetValue(ValheimMMO.Progression.KillXpNetwork.Bolsa, out string bolsa);
+            // J23: com ChanceEstilo 1 a reliquia sai da categoria do estilo (arco: Distancia) que o servidor recebeu.
+            Skills sk = Eu.GetSkills();
+            sk.RaiseSkill(Skills.SkillType.Bows, 20f);
+            float estilo = Cfg.StyleChance.Value;
+            Plugin.Instance.Config.SaveOnConfigSet = false;
+            Cfg.StyleChance.Value = 1f;
             Corrida r = Comeca(3);
             Vai(r.Entrada);
             Obj(r.Chefe).Damage(Golpe(1e7f, Eu));
             GameHost.Frames(0.5f);
+            Cfg.StyleChance.Value = estilo;
+            Plugin.Instance.Config.SaveOnConfigSet = true;
+            sk.GetSkill(Skills.SkillType.Bows).m_level = 0f;
+            sk.RaiseSkill(Skills.SkillType.Jump, 1f);
+            sk.GetSkill(Skills.SkillType.Jump).m_level = 0f;
             // Com o Fenvelor carregado o ouro vai para a bolsa dele, nao em moedas.
             Assert.Equal((bolsa == null ? 0 : int.Parse(bolsa)) + Escala.Ouro(3), int.Parse(Eu.m_customData[ValheimMMO.Progression.KillXpNetwork.Bolsa]));
             Assert.Equal(moedas, Inv.CountItems("$item_coins"));
-            Assert.Contains(Inv.GetAllItems(), i => Reliquia.Eh(i) && !antes.Contains(i));
+            Assert.Contains(Inv.GetAllItems(), i => Reliquia.Eh(i) && !antes.Contains(i) && Pool.Categoria(i.m_dropPrefab.name) == Categoria.Distancia);
             Assert.Equal(4, Chaves.Chaves.Nivel(Chave(Bioma.Mistlands)));
             Assert.DoesNotContain(r, Servidor_.Ativas);
             Assert.Null(Cliente.Em(r.Pos));
