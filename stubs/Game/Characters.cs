@@ -19,7 +19,6 @@ public partial class Character : MonoBehaviour
     public float m_health = 10f;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Rigidbody m_body;
-    [NonSerialized] public int m_level = 1;
     protected bool m_dead;
     [NonSerialized] public HitData m_lastHit;
     [NonSerialized] public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
@@ -54,13 +53,10 @@ public partial class Character : MonoBehaviour
     public void SetHealth(float health) { if (Zdo != null) Zdo.Set(ZDOVars.s_health, Mathf.Min(health, GetMaxHealth())); }
     public void Heal(float hp, bool showText = true) { if (!m_dead && hp > 0f) SetHealth(GetHealth() + hp); }
 
-    public void SetLevel(int level) { m_level = level; Zdo?.Set(ZDOVars.s_level, level); }
-    public int GetLevel() => Zdo != null ? Zdo.GetInt(ZDOVars.s_level, m_level) : m_level;
+    public void SetLevel(int level) => Zdo?.Set(ZDOVars.s_level, level);
     public bool IsBoss() => m_boss;
     public bool IsDead() => m_dead;
     public bool IsTamed() => Zdo != null && Zdo.GetBool(ZDOVars.s_tamed, false);
-    public virtual bool IsPlayer() => false;
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 
     /// <summary>A hit reaches the owner of the creature through its damage RPC, as in the game.</summary>
     public void Damage(HitData hit)

@@ -157,8 +157,6 @@ public static partial class GameData
         vis.m_helmet = Filho(head, "Helmet_attach");
         vis.m_rightHand = Filho(Filho(Filho(Filho(spine2, "RightShoulder"), "RightArm"), "RightForeArm"), "RightHand");
         vis.m_leftHand = Filho(Filho(Filho(Filho(spine2, "LeftShoulder"), "LeftArm"), "LeftForeArm"), "LeftHand");
-        vis.m_backShield = Filho(spine2, "BackShield_attach");
-        vis.m_backMelee = Filho(spine2, "BackOneHanded_attach");
         foreach (string lado in new[] { "Left", "Right" }) Filho(Filho(hips, lado + "UpLeg"), lado + "Leg");
         go.GetComponent<global::Player>().m_health = 100f;
     }

@@ -205,7 +205,6 @@ public partial class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public string m_name;
     public int m_width, m_height;
-    public Action m_onChanged;
 
     public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
@@ -248,7 +247,6 @@ public partial class Inventory
         {
             item.m_gridPos = position;
             m_inventory.Add(item);
-            Changed();
             return item;
         }
         return AddItem(item) ? item : null;
@@ -267,18 +265,16 @@ public partial class Inventory
                 it.m_stack += cabe;
                 resto -= cabe;
             }
-        if (resto <= 0) { Changed(); return true; }
+        if (resto <= 0) return true;
         Vector2i livre = FindEmptySlot();
         if (livre.x < 0)
         {
             item.m_stack = resto;
-            if (resto != item.m_stack) Changed();
             return false;
         }
         item.m_stack = resto;
         item.m_gridPos = livre;
         m_inventory.Add(item);
-        Changed();
         return true;
     }
 
@@ -292,9 +288,7 @@ public partial class Inventory
 
     public bool RemoveItem(ItemDrop.ItemData item)
     {
-        bool ok = m_inventory.Remove(item);
-        if (ok) Changed();
-        return ok;
+        return m_inventory.Remove(item);
     }
 
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
@@ -302,13 +296,10 @@ public partial class Inventory
         if (!m_inventory.Contains(item)) return false;
         item.m_stack -= amount;
         if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
         return true;
     }
 
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
-
-    private void Changed() => m_onChanged?.Invoke();
+    public void RemoveAll() => m_inventory.Clear();
 
     public void Save(ZPackage pkg)
     {
@@ -352,7 +343,6 @@ public partial class Inventory
             it.m_equipped = equipped;
             it.m_customData = data;
         }
-        Changed();
     }
 }
 
@@ -415,7 +405,6 @@ public partial class HitData
 
     public DamageTypes m_damage;
     public Vector3 m_point;
-    public Vector3 m_dir;
     public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;

@@ -32,12 +32,10 @@ public partial class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid.UserID : 0L;
     public Skills GetSkills() => m_skills;
     public void SetGodMode(bool godMode) => m_godMode = godMode;
-    public bool InGodMode() => m_godMode;
     protected override bool IsGodMode() => m_godMode;
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, UnityEngine.Object icon = null, bool ignoreDuplicate = false)
@@ -157,7 +155,7 @@ public partial class Player : Humanoid
 /// <summary>The models hung on a character for what it has equipped.</summary>
 public partial class VisEquipment : MonoBehaviour
 {
-    public Transform m_leftHand, m_rightHand, m_helmet, m_backShield, m_backMelee;
+    public Transform m_leftHand, m_rightHand, m_helmet;
     [NonSerialized] private readonly Dictionary<ItemDrop.ItemData, List<GameObject>> m_attached = new Dictionary<ItemDrop.ItemData, List<GameObject>>();
 
     /// <summary>Attaches what is newly equipped and takes off what is no longer equipped.</summary>

@@ -5,21 +5,15 @@ using UnityEngine;
 
 public partial class ZNetView : MonoBehaviour
 {
-    /// <summary>The ZDO the next view to wake binds to (set while the scene builds an object for an existing ZDO).</summary>
-    public static ZDO m_initZDO;
     public bool m_persistent = true;
     [NonSerialized] private ZDO m_zdo;
 
     private void Awake()
     {
         if (ZDOMan.instance == null) return;
-        if (m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; }
-        else
-        {
-            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
-            m_zdo.Persistent = m_persistent;
-            m_zdo.SetRotation(transform.rotation);
-        }
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
+        m_zdo.Persistent = m_persistent;
+        m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -32,7 +26,6 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() { if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public void ResetZDO() => m_zdo = null;
 }
 
 public partial class ZNetScene : MonoBehaviour
@@ -85,17 +78,6 @@ public partial class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    /// <summary>Builds the object of an existing ZDO (as the scene does for ZDOs that come into range).</summary>
-    public GameObject CreateObject(ZDO zdo)
-    {
-        GameObject prefab = GetPrefab(zdo.GetPrefab());
-        if (prefab == null) return null;
-        ZNetView.m_initZDO = zdo;
-        GameObject go = Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
-        ZNetView.m_initZDO = null;
-        return go;
-    }
-
     /// <summary>An area is ready once some time has passed since it was asked for (no streaming here).</summary>
     public bool IsAreaReady(Vector3 point) => ZoneSystem.instance == null || ZoneSystem.instance.IsZoneLoaded(point);
 
@@ -120,6 +102,4 @@ public static partial class Utils
         int j = name.IndexOf(' ');
         return j >= 0 ? name.Substring(0, j) : name;
     }
-
-    public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
 }

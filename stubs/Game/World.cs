@@ -14,7 +14,6 @@ public partial class ZoneSystem : MonoBehaviour
     {
         public ZoneLocation m_location;
         public Vector3 m_position;
-        public bool m_placed;
     }
 
     public static ZoneSystem instance { get; private set; }
@@ -35,7 +34,7 @@ public partial class ZoneSystem : MonoBehaviour
         if (prefab == null) return null;
         m_locationInstances[GetZone(position)] = new LocationInstance
         {
-            m_location = new ZoneLocation { m_prefabName = prefabName }, m_position = position, m_placed = true,
+            m_location = new ZoneLocation { m_prefabName = prefabName }, m_position = position,
         };
         return Instantiate(prefab, position, Quaternion.identity);
     }
@@ -199,7 +198,6 @@ public partial class DungeonGenerator : MonoBehaviour
 public partial class CreatureSpawner : MonoBehaviour
 {
     public GameObject m_creaturePrefab;
-    public bool m_setPatrolSpawnPoint = true;
     [NonSerialized] private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
