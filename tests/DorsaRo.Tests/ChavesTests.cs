@@ -58,16 +58,9 @@ namespace DorsaRo.Tests
             ZNetPeer peer = ZNet.instance.AddRemotePeer(4242L, "Outro", "outro-host", P.transform.position);
             try
             {
-                var d = new ZRoutedRpc.RoutedRPCData { m_msgID = 1, m_senderPeerID = 4242L, m_targetPeerID = ZRoutedRpc.instance.m_id, m_methodHash = "Myth_Admin".GetStableHashCode() };
-                ZPackage.Serialize(new object[] { "chave montanha 3" }, d.m_parameters);
-                var pkg = new ZPackage();
-                d.Serialize(pkg);
-                var sock = (MemorySocket)peer.m_socket;
-                sock.Receive(ZRpc.Pack("RoutedRPC", pkg));
-                GameHost.Frames(1f);
-                var recebidos = sock.Sent.Select(s => ZRoutedRpc.TryReadRouted(s, out var r) ? r : null).Where(r => r != null).ToList();
-                Assert.DoesNotContain(recebidos, r => r.m_methodHash == "Myth_Chave".GetStableHashCode());
-                Assert.Contains("Só admin do servidor.", recebidos.Where(r => r.m_methodHash == "Myth_Msg".GetStableHashCode()).Select(r => r.m_parameters.ReadString()));
+                Jogo.Envia(peer, "Myth_Admin", "chave montanha 3");
+                Assert.Empty(Jogo.Recebeu(peer, "Myth_Chave", typeof(int), typeof(int), typeof(string)));
+                Assert.Contains(Jogo.Recebeu(peer, "Myth_Msg", typeof(string)), a => (string)a[0] == "Só admin do servidor.");
             }
             finally { ZNet.instance.Disconnect(peer); }
             Assert.Empty(Novos(antes));

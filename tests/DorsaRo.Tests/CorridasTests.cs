@@ -77,29 +77,14 @@ namespace DorsaRo.Tests
             foreach (ItemDrop.ItemData it in Inv.GetAllItems().Except(antes).ToList()) Inv.RemoveItem(it);
         }
 
-        /// <summary>Um cliente remoto (o mod do outro lado) manda um RPC roteado ao servidor.</summary>
-        static void Envia(ZNetPeer de, string metodo, params object[] args)
-        {
-            var d = new ZRoutedRpc.RoutedRPCData { m_msgID = de.m_uid + 1, m_senderPeerID = de.m_uid, m_targetPeerID = ZRoutedRpc.instance.m_id, m_methodHash = metodo.GetStableHashCode() };
-            ZPackage.Serialize(args, d.m_parameters);
-            var pkg = new ZPackage();
-            d.Serialize(pkg);
-            ((MemorySocket)de.m_socket).Receive(ZRpc.Pack("RoutedRPC", pkg));
-            GameHost.Frames(0.2f);
-        }
-
-        static List<object[]> Recebeu(ZNetPeer p, string metodo, params System.Type[] tipos) =>
-            ((MemorySocket)p.m_socket).Sent.Select(s => ZRoutedRpc.TryReadRouted(s, out var d) && d.m_methodHash == metodo.GetStableHashCode()
-                ? ZPackage.Deserialize(tipos, new ZPackage(d.m_parameters.GetArray())) : null).Where(x => x != null).ToList();
-
         /// <summary>Um jogador remoto ativa a caverna da Montanha e sai do jogo antes de o chefe nascer.</summary>
         static Corrida RemotoAtivaESai(long uid, string nome)
         {
             DungeonGenerator g = Dg("MountainCave");
             Area.CaixaDe(g, out Vector3 centro, out Vector3 tam);
             ZNetPeer peer = ZNet.instance.AddRemotePeer(uid, nome, "10.0.0.7", Entrada("MountainCave"));
-            Envia(peer, "Myth_Ativar", Rede.PacoteAtivar(g.m_nview.GetZDO().m_uid, Bioma.Montanha, 2, centro, tam, Vector3.zero));
-            Assert.True((bool)Recebeu(peer, "Myth_Resposta", typeof(bool)).Single()[0]);
+            Jogo.Envia(peer, "Myth_Ativar", Rede.PacoteAtivar(g.m_nview.GetZDO().m_uid, Bioma.Montanha, 2, centro, tam, Vector3.zero));
+            Assert.True((bool)Jogo.Recebeu(peer, "Myth_Resposta", typeof(bool)).Single()[0]);
             peer.m_socket.Close();
             GameHost.Frames(0.2f);
             Assert.Null(ZNet.instance.GetPeer(uid));
@@ -110,9 +95,9 @@ namespace DorsaRo.Tests
         static List<object[]> Volta(long uid, string nome)
         {
             ZNetPeer peer = ZNet.instance.AddRemotePeer(uid, nome, "10.0.0.7", Vector3.zero);
-            Envia(peer, "Myth_Ola");
+            Jogo.Envia(peer, "Myth_Ola");
             ZNet.instance.Disconnect(peer);
-            return Recebeu(peer, "Myth_Chave", typeof(int), typeof(int), typeof(string));
+            return Jogo.Recebeu(peer, "Myth_Chave", typeof(int), typeof(int), typeof(string));
         }
 
         // J13: a chave das Terras Nebulosas na entrada de DvergrTown refaz a mina e acorda o chefe; as recusas devolvem a chave.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -33,6 +34,21 @@ namespace DorsaRo.Tests
         }
 
         public static bool NoLog(string trecho) => BepInEx.Logging.Logger.Lines.Any(l => l.Contains(trecho));
+
+        /// <summary>Um cliente remoto (o mod do outro lado) manda um RPC roteado ao servidor.</summary>
+        public static void Envia(ZNetPeer de, string metodo, params object[] args)
+        {
+            var d = new ZRoutedRpc.RoutedRPCData { m_msgID = de.m_uid + 1, m_senderPeerID = de.m_uid, m_targetPeerID = ZRoutedRpc.instance.m_id, m_methodHash = metodo.GetStableHashCode() };
+            ZPackage.Serialize(args, d.m_parameters);
+            var pkg = new ZPackage();
+            d.Serialize(pkg);
+            ((MemorySocket)de.m_socket).Receive(ZRpc.Pack("RoutedRPC", pkg));
+            GameHost.Frames(0.2f);
+        }
+
+        public static List<object[]> Recebeu(ZNetPeer p, string metodo, params System.Type[] tipos) =>
+            ((MemorySocket)p.m_socket).Sent.Select(s => ZRoutedRpc.TryReadRouted(s, out var d) && d.m_methodHash == metodo.GetStableHashCode()
+                ? ZPackage.Deserialize(tipos, new ZPackage(d.m_parameters.GetArray())) : null).Where(x => x != null).ToList();
     }
 
     [CollectionDefinition("Jogo")]
