@@ -167,7 +167,6 @@ public partial class Humanoid : Character
 public partial class Attack
 {
     public float m_attackEitr;
-    public float m_attackStamina = 10f;
     public float m_damageMultiplier = 1f;
     [NonSerialized] private Humanoid m_character;
     [NonSerialized] private ItemDrop.ItemData m_weapon;

@@ -13,7 +13,6 @@ public partial class ZNetView : MonoBehaviour
         if (ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
         m_zdo.Persistent = m_persistent;
-        m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 

@@ -10,10 +10,8 @@ namespace UnityEngine
     public static class Time
     {
         public static float time => (float)EngineLoop.Now;
-        public static float unscaledTime => time;
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
     public class YieldInstruction { }
@@ -156,11 +154,6 @@ namespace UnityEngine
             s_routines.Add(c);
             Advance(c);
             return c;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in s_routines) if (ReferenceEquals(c.owner, owner)) c.done = true;
         }
 
         static void Resume(Coroutine c)

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace UnityEngine
@@ -21,7 +20,6 @@ namespace UnityEngine
         internal static bool Alive(Object o) => o is not null && !o._destroyed;
 
         public virtual string name { get => _name; set => _name = value; }
-        public int GetInstanceID() => _id;
         public override string ToString() => Alive(this) ? name + " (" + GetType().FullName + ")" : "null";
         public override bool Equals(object o) => o is Object x ? this == x : o == null && !Alive(this);
         public override int GetHashCode() => _id;
@@ -100,7 +98,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !_destroyed && (_t._parent is null || _t._parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -220,8 +217,6 @@ namespace UnityEngine
         internal bool _awoken, _started, _dying;
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
         public void Invoke(string methodName, float time) => EngineLoop.Schedule(this, methodName, time, 0f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.Schedule(this, methodName, time, repeatRate);
         public void CancelInvoke() => EngineLoop.Cancel(this, null);
@@ -252,11 +247,5 @@ namespace UnityEngine
         public static void Log(object message) => Console.Out.WriteLine(message);
         public static void LogWarning(object message) => Console.Out.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
-    }
-
-    public static class Application
-    {
-        public static string persistentDataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "userdata");
-        public static bool isBatchMode => true;
     }
 }

@@ -49,7 +49,6 @@ namespace UnityEngine
         }
 
         [SerializeField] internal Settings m_Settings = new Settings();
-        [NonSerialized] bool? _playing;
         [NonSerialized] float _time;
 
         public MainModule main => new MainModule(this);
@@ -58,10 +57,7 @@ namespace UnityEngine
         public CustomDataModule customData => new CustomDataModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying => (_playing ?? m_Settings.playOnAwake) && gameObject.activeInHierarchy;
         public float time { get => _time; set => _time = value; }
-        public void Play(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p._playing = true; }
-        public void Stop(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p._playing = false; }
         public void Clear(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p._time = 0f; }
         ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
@@ -142,7 +138,6 @@ namespace UnityEngine
             Settings S => _ps.m_Settings;
             public bool enabled { get => S.customEnabled; set => S.customEnabled = value; }
             public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => S.customModes[(int)stream];
-            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => S.customModes[(int)stream] = mode;
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) => S.customColors[(int)stream];
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => S.customColors[(int)stream] = gradient;
         }

@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _lp; set => _lp = value; }
         public Quaternion localRotation { get => _lr; set => _lr = value; }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => _parent is null ? _lp : _parent.TransformPoint(_lp);
@@ -39,9 +38,6 @@ namespace UnityEngine
         public Transform root { get { Transform t = this; while (t._parent is not null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-        public int GetSiblingIndex() => _parent is null
-            ? GameObject.All.Where(g => g.transform._parent is null).ToList().IndexOf(gameObject)
-            : _parent._children.IndexOf(this);
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -100,13 +96,7 @@ namespace UnityEngine
             Vector3 v = _parent is null ? p : _parent.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(_lr) * (v - _lp), _ls);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d);
-        }
 
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
     }

@@ -64,7 +64,6 @@ public static class ZDOVars
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
-    public static readonly int s_items = "items".GetStableHashCode();
 }
 
 public class ZDO
@@ -75,7 +74,6 @@ public class ZDO
     int m_prefab;
     long m_owner;
     Vector3 m_position;
-    Quaternion m_rotation = new Quaternion(0f, 0f, 0f, 1f);
     internal bool m_valid = true;
     Dictionary<int, int> m_ints; Dictionary<int, float> m_floats; Dictionary<int, long> m_longs;
     Dictionary<int, string> m_strings; Dictionary<int, Vector3> m_vec3; Dictionary<int, Quaternion> m_quats;
@@ -88,11 +86,7 @@ public class ZDO
     public void SetPrefab(int prefab) { if (m_prefab != prefab) { m_prefab = prefab; DataRevision++; } }
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) { m_position = p; DataRevision++; }
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion r) { m_rotation = r; DataRevision++; }
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) { if (m_owner != owner) { m_owner = owner; DataRevision++; } }
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
     public Vector2i GetSector() => ZDOMan.ZoneOf(m_position);
 

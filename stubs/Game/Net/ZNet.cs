@@ -67,17 +67,14 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public string GetWorldName() => m_world;
     public long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
-    public ZNetPeer GetPeerByHostName(string host) => m_peers.Find(p => p.m_socket.GetHostName() == host);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public bool ListContainsId(List<string> list, string id) => list != null && id != null && list.Contains(id);
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-    public Vector3 GetReferencePosition() => m_referencePosition;
 
     // A new connection on `socket`: from a client to the server, or (on the server) from a client.
     public ZNetPeer Connect(ISocket socket)

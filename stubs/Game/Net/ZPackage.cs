@@ -15,7 +15,6 @@ public class ZPackage
     public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
     public int Size() => (int)m_stream.Length;
 
     public void Write(int v) => m_writer.Write(v);

@@ -61,7 +61,6 @@ public class ZRpc
     readonly Dictionary<int, (Type[] types, Action<ZRpc, object[]> call)> m_functions = new Dictionary<int, (Type[], Action<ZRpc, object[]>)>();
 
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() => m_socket;
 
     void Add(string name, Type[] types, Action<ZRpc, object[]> call) => m_functions[name.GetStableHashCode()] = (types, call);
     public void Register(string name, Action<ZRpc> f) => Add(name, Type.EmptyTypes, (r, a) => f(r));
@@ -114,7 +113,6 @@ public class ZNetPeer
     public long m_uid;
     public string m_playerName = "";
     public Vector3 m_refPos;
-    public ZDOID m_characterID = ZDOID.None;
     internal bool m_ready;
 
     public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_server = server; m_rpc = new ZRpc(socket); }
