@@ -30,9 +30,9 @@ namespace AdagasCruzadas
 
         internal static void Adiciona(ObjectDB db)
         {
-            foreach (var (nome, titulo, ttl) in new[] { ("AC_SE_Slowed", "Lento", 4f), ("AC_SE_Bleed", "Sangrando", 6f) })
+            foreach (var (nome, titulo) in new[] { ("AC_SE_Slowed", "Lento"), ("AC_SE_Bleed", "Sangrando") })
                 if (db.GetStatusEffect(nome.GetStableHashCode()) == null)
-                    db.m_StatusEffects.Add(new StatusEffect { name = nome, m_name = titulo, m_ttl = ttl });
+                    db.m_StatusEffects.Add(new StatusEffect { name = nome, m_name = titulo });
         }
     }
 }

@@ -103,7 +103,7 @@ namespace BepInEx.Bootstrap
                     UnityEngine.Object.DontDestroyOnLoad(go);
                     // The engine catches and records exceptions thrown by Awake; report those here too.
                     int errors = EngineLoop.Errors.Count;
-                    info.Instance = (BaseUnityPlugin)go.AddComponent(info.Type);
+                    go.AddComponent(info.Type);
                     for (int i = errors; i < EngineLoop.Errors.Count; i++)
                         Log.LogError($"Error in Awake of [{info}]: {EngineLoop.Errors[i]}");
                 }

@@ -90,8 +90,6 @@ namespace BepInEx.Configuration
     {
         T _value;
 
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description)
         {
@@ -105,7 +103,6 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }
@@ -189,8 +186,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
@@ -200,16 +195,10 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_lock) return _entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public int Count { get { lock (_lock) return _entries.Count; } }
-        public ICollection<ConfigDefinition> Keys { get { lock (_lock) return new List<ConfigDefinition>(_entries.Keys); } }
         public bool ContainsKey(ConfigDefinition key) { lock (_lock) return _entries.ContainsKey(key); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description ?? ""));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {

@@ -28,8 +28,6 @@ namespace BepInEx.Logging
     {
         /// <summary>Every formatted line, in order. Lock on this list when reading it from another thread.</summary>
         public static List<string> Lines { get; } = new List<string>();
-        /// <summary>Raised after each line with (level, source, message).</summary>
-        public static event Action<LogLevel, string, string> Written;
         public static bool EchoToConsole { get; set; } = true;
 
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
@@ -47,7 +45,6 @@ namespace BepInEx.Logging
             string line = string.Format("[{0,-7}:{1,10}] {2}", LevelName(level), source, message);
             lock (Lines) Lines.Add(line);
             if (EchoToConsole) Console.Out.WriteLine(line);
-            Written?.Invoke(level, source, message);
         }
     }
 }

@@ -44,8 +44,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
-        public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
         internal Type Type;
 
         internal static PluginInfo For(Type t)
@@ -56,7 +54,6 @@ namespace BepInEx
             {
                 Metadata = meta,
                 Dependencies = (BepInDependency[])Attribute.GetCustomAttributes(t, typeof(BepInDependency), true),
-                Location = t.Assembly.Location,
                 Type = t,
             };
         }
@@ -72,7 +69,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -81,12 +77,8 @@ namespace BepInEx
             var t = GetType();
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin))
                 ?? throw new InvalidOperationException("Plugin type " + t.FullName + " has no BepInPlugin attribute.");
-            // The chainloader registers the info before adding the component; reuse it so Info.Instance is this.
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) || info.Type != t) info = PluginInfo.For(t);
-            info.Instance = this;
-            Info = info;
-            Logger = BepInEx.Logging.Logger.CreateLogSource(info.Metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false, info.Metadata);
+            Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
     }
 }

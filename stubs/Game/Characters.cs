@@ -276,7 +276,6 @@ public partial class MonsterAI : BaseAI
 
 public partial class TombStone : MonoBehaviour
 {
-    public string m_ownerName = "";
     [NonSerialized] public Inventory m_inventory = new Inventory("Grave", 8, 4);
 }
 

@@ -43,7 +43,6 @@ public static partial class GameData
         Room room = go.AddComponent<Room>();
         room.m_theme = Tema(f);
         float lado = F(f, "size", 16f);
-        room.m_size = new Vector3(lado, 8f, lado);
         Chao(go.transform, lado);
         string bicho = S(f, "spawn");
         Parte("Spawner_" + bicho, go.transform, new Vector3(lado / 4f, 0.5f, lado / 4f),

@@ -173,7 +173,6 @@ public partial class StatusEffect
 {
     public string name = "";
     public string m_name = "";
-    public float m_ttl = 10f;
     public int NameHash() => name.GetStableHashCode();
 }
 

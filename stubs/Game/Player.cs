@@ -97,7 +97,6 @@ public partial class Player : Humanoid
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player_tombstone") : null;
         if (prefab == null) return;
         TombStone grave = Instantiate(prefab, transform.position, transform.rotation).GetComponent<TombStone>();
-        grave.m_ownerName = m_playerName;
         foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(m_inventory.GetAllItems())) grave.m_inventory.AddItem(it);
         m_inventory.RemoveAll();
     }

@@ -10,11 +10,9 @@ public partial class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
@@ -105,13 +103,11 @@ public partial class MessageHud : MonoBehaviour
 public partial class UITooltip : MonoBehaviour
 {
     [NonSerialized] public string m_topic = "", m_text = "";
-    [NonSerialized] public Transform m_anchor;
 
     public void Set(string topic, string text, Transform anchor = null, Vector2 anchorOffset = default)
     {
         m_topic = topic;
         m_text = text;
-        m_anchor = anchor;
     }
 }
 

@@ -66,7 +66,6 @@ public partial class Room : MonoBehaviour
     }
 
     public Theme m_theme;
-    public Vector3 m_size = new Vector3(16f, 8f, 16f);
 }
 
 public partial class SoftReference<T> where T : UnityEngine.Object

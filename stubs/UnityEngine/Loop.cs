@@ -32,29 +32,6 @@ namespace UnityEngine
         internal int frame;
     }
 
-    // Runs as a nested enumerator: checked once a frame until keepWaiting is false.
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _p;
-        public WaitUntil(Func<bool> predicate) { _p = predicate; }
-        public override bool keepWaiting => !_p();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _p;
-        public WaitWhile(Func<bool> predicate) { _p = predicate; }
-        public override bool keepWaiting => _p();
-    }
-
     public static class EngineLoop
     {
         // Exceptions caught in Awake/Start/Update/LateUpdate/OnDestroy, coroutines and Invoke.
@@ -70,7 +47,6 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_routines = new List<Coroutine>();
         static readonly List<Invocation> s_invokes = new List<Invocation>();
-        static readonly List<(double at, Object obj)> s_later = new List<(double, Object)>();
 
         public static void Run(float seconds, float dt = 0.1f)
         {
@@ -94,14 +70,7 @@ namespace UnityEngine
             s_invokes.RemoveAll(i => i.dead);
             foreach (MonoBehaviour m in mbs)
                 if (!m._destroyed && m._started && m.isActiveAndEnabled) Call(m, Hook.LateUpdate);
-            foreach (var l in s_later.Where(l => Now >= l.at - 1e-6).ToList())
-            {
-                s_later.Remove(l);
-                Object.DestroyImmediate(l.obj);
-            }
         }
-
-        internal static void Later(Object obj, float t) => s_later.Add((Now + t, obj));
 
         static void Report(string where, Exception e)
         {
@@ -208,11 +177,11 @@ namespace UnityEngine
 
         internal static void Cancel(MonoBehaviour owner, string name)
         {
-            foreach (Invocation i in s_invokes) if (ReferenceEquals(i.owner, owner) && (name == null || i.name == name)) i.dead = true;
+            foreach (Invocation i in s_invokes) if (ReferenceEquals(i.owner, owner) && i.name == name) i.dead = true;
             s_invokes.RemoveAll(i => i.dead);
         }
 
         internal static bool Pending(MonoBehaviour owner, string name) =>
-            s_invokes.Any(i => !i.dead && ReferenceEquals(i.owner, owner) && (name == null || i.name == name));
+            s_invokes.Any(i => !i.dead && ReferenceEquals(i.owner, owner) && i.name == name);
     }
 }

@@ -31,17 +31,13 @@ namespace UnityEngine
             return x && y ? ReferenceEquals(a, b) : x == y;
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
 
-        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Cloner.Clone(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, false, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, false, true, position, rotation);
 
-        // Unlike Unity (end of frame), Destroy takes effect immediately; only the timed overload waits.
+        // Unlike Unity (end of frame), Destroy takes effect immediately.
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t) { if (t <= 0f) DestroyImmediate(obj); else EngineLoop.Later(obj, t); }
         public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
@@ -51,12 +47,8 @@ namespace UnityEngine
             else obj._destroyed = true;
         }
 
-        // Only a marker here: there are no scene loads.
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject g = target as GameObject ?? (target as Component)?.gameObject;
-            if (g != null) g._keep = true;
-        }
+        // Nothing to do here: there are no scene loads.
+        public static void DontDestroyOnLoad(Object target) { }
 
         // Live objects/components on GameObjects active in the hierarchy (inactive ones are excluded).
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -79,7 +71,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> _comps = new List<Component>();
-        internal bool _active = true, _dying, _keep;
+        internal bool _active = true, _dying;
         readonly Transform _t;
 
         public GameObject() : this("New Game Object") { }
@@ -94,10 +86,8 @@ namespace UnityEngine
         }
 
         public Transform transform => _t;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeInHierarchy => _active && !_destroyed && (_t._parent is null || _t._parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -152,10 +142,7 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => _comps.FirstOrDefault(c => type.IsInstanceOfType(c) && !c._destroyed);
         public T GetComponent<T>() => GetComponent(typeof(T)) is T r ? r : default;
-        public T[] GetComponents<T>() => _comps.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var l = new List<T>();
@@ -168,15 +155,6 @@ namespace UnityEngine
             l.AddRange(_comps.OfType<T>());
             foreach (Transform ch in _t._children) ch.gameObject.Collect(l, inactive);
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            for (Transform t = _t; t is not null; t = t._parent)
-                if ((includeInactive || t.gameObject.activeInHierarchy) && t.gameObject.GetComponent(typeof(T)) is T r) return r;
-            return default;
-        }
-
-        public static GameObject Find(string name) => All.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
     }
 
     public class Component : Object
@@ -185,18 +163,11 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
         public override string name { get => _go?.name; set { if (_go is not null) _go.name = value; } }
-        public string tag { get => _go.tag; set => _go.tag = value; }
-        public bool CompareTag(string t) => _go.CompareTag(t);
 
-        public Component GetComponent(Type type) => _go.GetComponent(type);
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
 
         internal void Kill()
         {
@@ -219,9 +190,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
         public void Invoke(string methodName, float time) => EngineLoop.Schedule(this, methodName, time, 0f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.Schedule(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineLoop.Cancel(this, null);
         public void CancelInvoke(string methodName) => EngineLoop.Cancel(this, methodName);
-        public bool IsInvoking() => EngineLoop.Pending(this, null);
         public bool IsInvoking(string methodName) => EngineLoop.Pending(this, methodName);
 
         // OnDestroy only for behaviours that had Awake, and only once.
@@ -234,18 +203,9 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => Console.Out.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
     }
 }

@@ -49,17 +49,12 @@ namespace UnityEngine
         }
 
         [SerializeField] internal Settings m_Settings = new Settings();
-        [NonSerialized] float _time;
 
         public MainModule main => new MainModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public CustomDataModule customData => new CustomDataModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-
-        public float time { get => _time; set => _time = value; }
-        public void Clear(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p._time = 0f; }
-        ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
         [Serializable]
         public struct MinMaxCurve
@@ -78,10 +73,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; m_Color = color; m_Gradient = null; }
             public MinMaxGradient(Gradient gradient) { mode = ParticleSystemGradientMode.Gradient; m_Color = default; m_Gradient = gradient; }
             public Color color { get => m_Color; set => m_Color = value; }
-            public Gradient gradient { get => m_Gradient; set => m_Gradient = value; }
-            public Color Evaluate(float time) => mode == ParticleSystemGradientMode.Gradient && m_Gradient != null ? m_Gradient.Evaluate(time) : m_Color;
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public struct MainModule

@@ -11,11 +11,8 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-        public bool Contains(Vector3 p) =>
-            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 
         // Slab test; a ray starting inside the box does not hit it (as with Unity colliders).
         internal bool Ray(Vector3 o, Vector3 d, out float dist, out Vector3 normal)
@@ -46,61 +43,21 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
-    // Colliders are tested as world axis-aligned boxes (rotation ignored) or spheres.
+    // Colliders are tested as world axis-aligned boxes (rotation ignored).
     public abstract class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
         public abstract Bounds bounds { get; }
-        internal virtual bool Ray(Vector3 o, Vector3 d, out float dist, out Vector3 normal) => bounds.Ray(o, d, out dist, out normal);
+        internal bool Ray(Vector3 o, Vector3 d, out float dist, out Vector3 normal) => bounds.Ray(o, d, out dist, out normal);
         internal static Vector3 Abs(Vector3 v) => new Vector3(MathF.Abs(v.x), MathF.Abs(v.y), MathF.Abs(v.z));
         internal Bounds Box(Vector3 center, Vector3 size) => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, Abs(transform.lossyScale)));
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center, size = Vector3.one;
-        public override Bounds bounds => Box(center, size);
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-        float WorldRadius { get { Vector3 s = Abs(transform.lossyScale); return radius * MathF.Max(s.x, MathF.Max(s.y, s.z)); } }
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
-        internal override bool Ray(Vector3 o, Vector3 d, out float dist, out Vector3 normal)
-        {
-            Vector3 c = transform.TransformPoint(center), m = o - c;
-            float r = WorldRadius, b = Vector3.Dot(m, d), k = m.sqrMagnitude - r * r, disc = b * b - k;
-            dist = 0f;
-            normal = Vector3.zero;
-            if (k <= 0f || b > 0f || disc < 0f) return false; // starts inside, points away, or misses
-            dist = -b - MathF.Sqrt(disc);
-            normal = (o + d * dist - c).normalized;
-            return true;
-        }
-    }
-
-    // Approximated by its bounding box.
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f, height = 2f;
-        public int direction = 1;
-        public override Bounds bounds
-        {
-            get { Vector3 s = Vector3.one * (2f * radius); s[direction] = MathF.Max(height, 2f * radius); return Box(center, s); }
-        }
-    }
-
-    // The mesh is approximated by a local box (center, size).
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
         public Vector3 center, size = Vector3.one;
         public override Bounds bounds => Box(center, size);
     }
@@ -143,9 +100,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public bool isKinematic;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     public struct LayerMask
@@ -157,9 +112,6 @@ namespace UnityEngine
             "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net", "character_noenv",
             "vehicle", "smoke", "", "",
         };
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int mask) => new LayerMask { value = mask };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
         public static int GetMask(params string[] layerNames)
         {

@@ -70,34 +70,26 @@ public class ZDO
 {
     public ZDOID m_uid;
     public bool Persistent { get; set; }
-    public uint DataRevision { get; private set; }
     int m_prefab;
     long m_owner;
     Vector3 m_position;
     internal bool m_valid = true;
     Dictionary<int, int> m_ints; Dictionary<int, float> m_floats; Dictionary<int, long> m_longs;
-    Dictionary<int, string> m_strings; Dictionary<int, Vector3> m_vec3; Dictionary<int, Quaternion> m_quats;
+    Dictionary<int, string> m_strings;
     Dictionary<int, ZDOID> m_zdoids; Dictionary<int, byte[]> m_bytes;
 
     public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
 
     public bool IsValid() => m_valid;
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) { if (m_prefab != prefab) { m_prefab = prefab; DataRevision++; } }
+    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 p) { m_position = p; DataRevision++; }
-    public void SetOwner(long owner) { if (m_owner != owner) { m_owner = owner; DataRevision++; } }
+    public void SetPosition(Vector3 p) => m_position = p;
+    public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
     public Vector2i GetSector() => ZDOMan.ZoneOf(m_position);
 
-    // Stores only real changes, so DataRevision counts changes.
-    void Put<T>(ref Dictionary<int, T> d, int k, T v)
-    {
-        d ??= new Dictionary<int, T>();
-        if (d.TryGetValue(k, out T old) && EqualityComparer<T>.Default.Equals(old, v)) return;
-        d[k] = v;
-        DataRevision++;
-    }
+    void Put<T>(ref Dictionary<int, T> d, int k, T v) => (d ??= new Dictionary<int, T>())[k] = v;
     static T Get<T>(Dictionary<int, T> d, int k, T def) => d != null && d.TryGetValue(k, out T v) ? v : def;
 
     public void Set(int hash, int v) => Put(ref m_ints, hash, v);
@@ -105,40 +97,27 @@ public class ZDO
     public void Set(int hash, bool v) => Put(ref m_ints, hash, v ? 1 : 0);
     public void Set(int hash, long v) => Put(ref m_longs, hash, v);
     public void Set(int hash, string v) => Put(ref m_strings, hash, v ?? "");
-    public void Set(int hash, Vector3 v) => Put(ref m_vec3, hash, v);
-    public void Set(int hash, Quaternion v) => Put(ref m_quats, hash, v);
     public void Set(int hash, ZDOID v) => Put(ref m_zdoids, hash, v);
     public void Set(int hash, byte[] v) => Put(ref m_bytes, hash, v);
     public void Set(string key, int v) => Set(key.GetStableHashCode(), v);
     public void Set(string key, float v) => Set(key.GetStableHashCode(), v);
     public void Set(string key, bool v) => Set(key.GetStableHashCode(), v);
-    public void Set(string key, long v) => Set(key.GetStableHashCode(), v);
     public void Set(string key, string v) => Set(key.GetStableHashCode(), v);
-    public void Set(string key, Vector3 v) => Set(key.GetStableHashCode(), v);
-    public void Set(string key, Quaternion v) => Set(key.GetStableHashCode(), v);
     public void Set(string key, ZDOID v) => Set(key.GetStableHashCode(), v);
-    public void Set(string key, byte[] v) => Set(key.GetStableHashCode(), v);
 
     public int GetInt(int hash, int def = 0) => Get(m_ints, hash, def);
     public float GetFloat(int hash, float def = 0f) => Get(m_floats, hash, def);
     public bool GetBool(int hash, bool def = false) => Get(m_ints, hash, def ? 1 : 0) != 0;
     public long GetLong(int hash, long def = 0L) => Get(m_longs, hash, def);
     public string GetString(int hash, string def = "") => Get(m_strings, hash, def);
-    public Vector3 GetVec3(int hash, Vector3 def) => Get(m_vec3, hash, def);
-    public Quaternion GetQuaternion(int hash, Quaternion def) => Get(m_quats, hash, def);
     public ZDOID GetZDOID(int hash) => Get(m_zdoids, hash, ZDOID.None);
     public byte[] GetByteArray(int hash) => Get(m_bytes, hash, null);
     public bool GetByteArray(int hash, out byte[] value) { value = GetByteArray(hash); return value != null; }
     public int GetInt(string key, int def = 0) => GetInt(key.GetStableHashCode(), def);
     public float GetFloat(string key, float def = 0f) => GetFloat(key.GetStableHashCode(), def);
     public bool GetBool(string key, bool def = false) => GetBool(key.GetStableHashCode(), def);
-    public long GetLong(string key, long def = 0L) => GetLong(key.GetStableHashCode(), def);
     public string GetString(string key, string def = "") => GetString(key.GetStableHashCode(), def);
-    public Vector3 GetVec3(string key, Vector3 def) => GetVec3(key.GetStableHashCode(), def);
-    public Quaternion GetQuaternion(string key, Quaternion def) => GetQuaternion(key.GetStableHashCode(), def);
     public ZDOID GetZDOID(string key) => GetZDOID(key.GetStableHashCode());
-    public byte[] GetByteArray(string key) => GetByteArray(key.GetStableHashCode());
-    public bool GetByteArray(string key, out byte[] value) => GetByteArray(key.GetStableHashCode(), out value);
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab;
 }

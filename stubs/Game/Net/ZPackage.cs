@@ -12,7 +12,6 @@ public class ZPackage
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
 
-    public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;

@@ -53,8 +53,6 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f) => Add(name, new[] { typeof(T), typeof(U), typeof(V), typeof(W) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2], (W)a[3]));
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
-
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         var data = new RoutedRPCData { m_msgID = m_id + m_nextMsgID++, m_senderPeerID = m_id, m_targetPeerID = targetPeerID, m_methodHash = methodName.GetStableHashCode() };

@@ -65,9 +65,6 @@ public class ZRpc
     void Add(string name, Type[] types, Action<ZRpc, object[]> call) => m_functions[name.GetStableHashCode()] = (types, call);
     public void Register(string name, Action<ZRpc> f) => Add(name, Type.EmptyTypes, (r, a) => f(r));
     public void Register<T>(string name, Action<ZRpc, T> f) => Add(name, new[] { typeof(T) }, (r, a) => f(r, (T)a[0]));
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => Add(name, new[] { typeof(T), typeof(U) }, (r, a) => f(r, (T)a[0], (U)a[1]));
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Add(name, new[] { typeof(T), typeof(U), typeof(V) }, (r, a) => f(r, (T)a[0], (U)a[1], (V)a[2]));
-    public void Register<T, U, V, W>(string name, Action<ZRpc, T, U, V, W> f) => Add(name, new[] { typeof(T), typeof(U), typeof(V), typeof(W) }, (r, a) => f(r, (T)a[0], (U)a[1], (V)a[2], (W)a[3]));
 
     // Wire form of one call: method name hash, then the arguments.
     public static ZPackage Pack(string method, params object[] parameters)
