@@ -9,9 +9,6 @@ namespace DorsaRo.Tests
     [Collection("Jogo")]
     public class ReliquiasTests
     {
-        private readonly Jogo _jogo;
-        public ReliquiasTests(Jogo jogo) { _jogo = jogo; }
-
         private static Player P => Player.m_localPlayer;
 
         // Um item do jogo no inventario, com as marcas de reliquia (chave, valor, ...).
