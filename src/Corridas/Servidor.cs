@@ -294,8 +294,10 @@ namespace DorsaRo.Corridas
             if (!Rede.SouServidor) return;
             GaranteCarregado();
             var r = Ativas.Find(x => x.Gerador == gerador);
-            if (r != null) Conclui(r);
-            else Plugin.Log.LogInfo($"[Miticas] chefe de dungeon morreu em {gerador} sem corrida mitica ali.");
+            // So conclui se o chefe registrado da corrida e de quem avisou e esta sem vida.
+            ZDO chefe = r != null ? ZDOMan.instance.GetZDO(r.Chefe) : null;
+            if (chefe != null && chefe.GetOwner() == sender && chefe.GetFloat(ZDOVars.s_health, 1f) <= 0f) Conclui(r);
+            else Plugin.Log.LogInfo($"[Miticas] chefe de dungeon morreu em {gerador} sem corrida mitica ali, ou o chefe dela nao morreu.");
         }
 
         /// <summary>Todos os jogadores dentro da area da corrida, online e autenticados.</summary>

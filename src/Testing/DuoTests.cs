@@ -160,6 +160,7 @@ internal static class DuoTests
     private static IEnumerator Visita()
     {
         GaranteRpc();
+        _minaRecebida = null;
         float proxima = 0f;
         yield return T.EsperaAte(() =>
         {

@@ -528,7 +528,7 @@ namespace DorsaRo.Testing
 
             TiraChaves(Eu);
             // The run was +3, so completing it has to return a +4 key.
-            Servidor_.AoChefeMorrer(Rede.MeuId, gen.m_uid);
+            Servidor_.Conclui(Servidor_.Ativas.Find(r => r.Gerador == gen.m_uid));
             yield return T.EsperaAte(() => NivelDaChave(Eu, Bioma.Mistlands) > 0, 5f, "chave +1");
             T.Igual(4, NivelDaChave(Eu, Bioma.Mistlands), "chefe morto: chave volta +4");
             T.Ok(Cliente.Em(pos) == null, "a corrida sumiu da lista do cliente");

@@ -271,6 +271,11 @@ namespace DorsaRo.Tests
             Cfg.StyleChance.Value = 1f;
             Corrida r = Comeca(3);
             Vai(r.Entrada);
+            // Outro jogador avisa que o chefe morreu, mas o chefe vivo e do dono: a corrida continua.
+            ZNetPeer outro = ZNet.instance.AddRemotePeer(7003, "Outro", "10.0.0.8", r.Entrada);
+            Jogo.Envia(outro, "Myth_ChefeMorreu", r.Gerador);
+            ZNet.instance.Disconnect(outro);
+            Assert.Contains(r, Servidor_.Ativas);
             Obj(r.Chefe).Damage(Golpe(1e7f, Eu));
             GameHost.Frames(0.5f);
             Cfg.StyleChance.Value = estilo;

@@ -86,6 +86,7 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 p) => m_position = p;
     public void SetOwner(long owner) => m_owner = owner;
+    public long GetOwner() => m_owner;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
     public Vector2i GetSector() => ZDOMan.ZoneOf(m_position);
 
