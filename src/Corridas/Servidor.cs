@@ -275,7 +275,7 @@ namespace DorsaRo.Corridas
             if (!Rede.SouServidor) return;
             GaranteCarregado();
             Corrida r = Ativas.Find(x => x.Gerador == gerador);
-            if (r == null) return;
+            if (r == null || Rede.IdDe(sender, out _) != r.Dono) return;
 
             if (chefe == ZDOID.None)
             {

@@ -271,9 +271,10 @@ namespace DorsaRo.Tests
             Cfg.StyleChance.Value = 1f;
             Corrida r = Comeca(3);
             Vai(r.Entrada);
-            // Outro jogador avisa que o chefe morreu, mas o chefe vivo e do dono: a corrida continua.
+            // Outro jogador avisa que o chefe morreu ou nao nasceu, mas a corrida e o chefe vivo sao do dono: a corrida continua.
             ZNetPeer outro = ZNet.instance.AddRemotePeer(7003, "Outro", "10.0.0.8", r.Entrada);
             Jogo.Envia(outro, "Myth_ChefeMorreu", r.Gerador);
+            Jogo.Envia(outro, "Myth_ChefeCriado", r.Gerador, ZDOID.None);
             ZNet.instance.Disconnect(outro);
             Assert.Contains(r, Servidor_.Ativas);
             Obj(r.Chefe).Damage(Golpe(1e7f, Eu));
