@@ -13,7 +13,7 @@ namespace DorsaRo.Tests
         private readonly Jogo _jogo;
         public CargaTests(Jogo jogo) { _jogo = jogo; }
 
-        // J1: o loader acha o Plugin, o Harmony aplica cada classe de patch e a config vai para o arquivo.
+        // O loader acha o Plugin, o Harmony aplica cada classe de patch e a config vai para o arquivo.
         [Fact]
         public void PluginCarregaComPatchesEConfig()
         {

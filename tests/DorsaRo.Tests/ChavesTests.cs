@@ -36,7 +36,7 @@ namespace DorsaRo.Tests
             return l;
         }
 
-        // J4: admin cria a chave; sem argumentos, bioma ruim e pedido de quem nao e admin.
+        // Admin cria a chave; sem argumentos, bioma ruim e pedido de quem nao e admin.
         [Fact]
         public void MythChave()
         {
@@ -66,7 +66,6 @@ namespace DorsaRo.Tests
             Assert.Empty(Novos(antes));
         }
 
-        // J2
         [Fact]
         public void MythListaAsChaves()
         {
@@ -80,7 +79,6 @@ namespace DorsaRo.Tests
             Assert.Contains("  chave: Norte Profundo +5", saida);
         }
 
-        // J9
         [Fact]
         public void MythEstado()
         {
@@ -89,7 +87,7 @@ namespace DorsaRo.Tests
             Assert.Contains(Hud.Skip(n), h => Regex.IsMatch(h, $@"^{Servidor_.Ativas.Count} corrida\(s\) ativa\(s\), \d+ chave\(s\) pendente\(s\)\.$"));
         }
 
-        // J5: so armaduras e capas da lista, reliquias +3 da Montanha; mith_kit igual.
+        // So armaduras e capas da lista, reliquias +3 da Montanha; mith_kit igual.
         [Fact]
         public void MythKit()
         {
@@ -105,7 +103,7 @@ namespace DorsaRo.Tests
             }
         }
 
-        // J6: o resto da lista; o que nao cabe na mochila (8x4) cai aos pes; armas com os 8 elementos na ordem.
+        // O resto da lista; o que nao cabe na mochila (8x4) cai aos pes; armas com os 8 elementos na ordem.
         [Fact]
         public void MythArmas()
         {
@@ -126,7 +124,7 @@ namespace DorsaRo.Tests
             Assert.All(resto, r => Assert.Equal(Elemento.Nenhum, Reliquia.ElementoDe(todas.Single(i => Nome(i) == r))));
         }
 
-        // J11: com DropChance = 1 no arquivo, o chefe morto deixa uma chave no DropLevel; com 0, nenhuma.
+        // Com DropChance = 1 no arquivo, o chefe morto deixa uma chave no DropLevel; com 0, nenhuma.
         [Fact]
         public void ChefeDeixaChave()
         {
@@ -152,7 +150,7 @@ namespace DorsaRo.Tests
             finally { File.WriteAllText(arq, orig); Plugin.Instance.Config.Reload(); }
         }
 
-        // J12: quatro prefabs registrados, CryptKey intacto, "+nivel" no nome de quem esta no chao e no tooltip.
+        // Quatro prefabs registrados, CryptKey intacto, "+nivel" no nome de quem esta no chao e no tooltip.
         [Fact]
         public void ItensDeChave()
         {

@@ -18,7 +18,7 @@ namespace DorsaRo.Tests
             return p;
         }
 
-        // J24 no servidor: cliente sem o mod ou com outra versao e recusado; o certo recebe a config sem a secao de rede.
+        // No servidor: cliente sem o mod ou com outra versao e recusado; o certo recebe a config sem a secao de rede.
         [Theory]
         [InlineData(null, 901L, (int)ZNet.ConnectionStatus.ErrorVersion)]
         [InlineData("0.0.1", 902L, (int)ZNet.ConnectionStatus.ErrorVersion)]
@@ -49,7 +49,7 @@ namespace DorsaRo.Tests
             Assert.DoesNotContain("9 - Rede", secoes);
         }
 
-        // J24 no cliente: a config do servidor vale so em memoria, chave desconhecida e pulada, valor ruim avisa e o resto vale;
+        // No cliente: a config do servidor vale so em memoria, chave desconhecida e pulada, valor ruim avisa e o resto vale;
         // no fim da sessao os valores locais voltam.
         [Fact]
         public void ClienteAplicaConfigDoServidorEDevolveNoFim()

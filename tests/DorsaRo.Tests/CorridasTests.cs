@@ -100,7 +100,7 @@ namespace DorsaRo.Tests
             return Jogo.Recebeu(peer, "Myth_Chave", typeof(int), typeof(int), typeof(string));
         }
 
-        // J13: a chave das Terras Nebulosas na entrada de DvergrTown refaz a mina e acorda o chefe; as recusas devolvem a chave.
+        // A chave das Terras Nebulosas na entrada de DvergrTown refaz a mina e acorda o chefe; as recusas devolvem a chave.
         [Fact]
         public void ChaveNaEntradaComecaCorrida()
         {
@@ -159,7 +159,7 @@ namespace DorsaRo.Tests
             Limpa(antes);
         }
 
-        // J3: myth_aqui na entrada de DvergrTown lista as dungeons carregadas, com a distancia.
+        // myth_aqui na entrada de DvergrTown lista as dungeons carregadas, com a distancia.
         [Fact]
         public void MythAquiListaAsDungeons()
         {
@@ -174,7 +174,7 @@ namespace DorsaRo.Tests
             Vai(Game.instance.m_spawnPoint);
         }
 
-        // J7: myth_chefe dentro da corrida traz o chefe 6 m a frente; fora, a resposta do servidor.
+        // myth_chefe dentro da corrida traz o chefe 6 m a frente; fora, a resposta do servidor.
         [Fact]
         public void MythChefeTrazOChefe()
         {
@@ -189,7 +189,7 @@ namespace DorsaRo.Tests
             Encerra(r);
         }
 
-        // J8: myth_encerrar dentro da corrida: a chave volta no mesmo nivel, a corrida some do servidor e do cliente.
+        // myth_encerrar dentro da corrida: a chave volta no mesmo nivel, a corrida some do servidor e do cliente.
         [Fact]
         public void MythEncerrarDevolveAChave()
         {
@@ -203,7 +203,7 @@ namespace DorsaRo.Tests
             Assert.DoesNotContain("Terras Nebulosas +4", string.Join("\n", Console.instance.m_chatBuffer.Skip(n0)));
         }
 
-        // J14: dentro da corrida os monstros escalam (vida, dano no jogador, faccao do chefe) e voltam ao fim; chefe do Fenvelor sai.
+        // Dentro da corrida os monstros escalam (vida, dano no jogador, faccao do chefe) e voltam ao fim; chefe do Fenvelor sai.
         [Fact]
         public void MonstrosEscalamNaCorrida()
         {
@@ -233,7 +233,7 @@ namespace DorsaRo.Tests
             ZNetScene.instance.Destroy(dverger.gameObject);
         }
 
-        // J15: morte na corrida: sem lapide, itens ficam, renasce na entrada, uma vez; fora da corrida, a lapide do jogo.
+        // Morte na corrida: sem lapide, itens ficam, renasce na entrada, uma vez; fora da corrida, a lapide do jogo.
         [Fact]
         public void MorteNaCorridaSemLapide()
         {
@@ -256,14 +256,14 @@ namespace DorsaRo.Tests
             ZNetScene.instance.Destroy(lapide.gameObject);
         }
 
-        // J16: o chefe mitico morre: ouro e reliquia para quem esta dentro, chave +1 para o dono, recorde no arquivo do mundo.
+        // O chefe mitico morre: ouro e reliquia para quem esta dentro, chave +1 para o dono, recorde no arquivo do mundo.
         [Fact]
         public void ChefeMortoConcluiACorrida()
         {
             var antes = Inv.GetAllItems().ToList();
             int moedas = Inv.CountItems("$item_coins");
             Eu.m_customData.TryGetValue(ValheimMMO.Progression.KillXpNetwork.Bolsa, out string bolsa);
-            // J23: com ChanceEstilo 1 a reliquia sai da categoria do estilo (arco: Distancia) que o servidor recebeu.
+            // Com ChanceEstilo 1 a reliquia sai da categoria do estilo (arco: Distancia) que o servidor recebeu.
             Skills sk = Eu.GetSkills();
             sk.RaiseSkill(Skills.SkillType.Bows, 20f);
             float estilo = Cfg.StyleChance.Value;
@@ -296,7 +296,7 @@ namespace DorsaRo.Tests
             Vai(Game.instance.m_spawnPoint);
         }
 
-        // J17: corrida abandonada (chefe sumiu apos 30 s, velha demais, chefe nunca registrado em 120 s): a chave volta no mesmo nivel,
+        // Corrida abandonada (chefe sumiu apos 30 s, velha demais, chefe nunca registrado em 120 s): a chave volta no mesmo nivel,
         // pendente se o dono saiu, entregue no proximo Myth_Ola.
         [Fact]
         public void CorridaAbandonadaDevolveAChave()
@@ -331,7 +331,7 @@ namespace DorsaRo.Tests
             Assert.DoesNotContain("P\t10.0.0.7/Remoto", File.ReadAllText(Arquivo));
         }
 
-        // J18: corridas, recordes e chaves pendentes vao para <mundo>.dorsaro.txt e voltam quando o mundo e carregado de novo; outro mundo comeca vazio.
+        // Corridas, recordes e chaves pendentes vao para <mundo>.dorsaro.txt e voltam quando o mundo e carregado de novo; outro mundo comeca vazio.
         [Fact]
         public void EstadoPersisteNoArquivoDoMundo()
         {

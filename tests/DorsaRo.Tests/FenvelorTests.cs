@@ -38,7 +38,7 @@ namespace DorsaRo.Tests
                 if (d != null && Reliquia.Eh(d.m_itemData)) ZNetScene.instance.Destroy(d.gameObject);
         }
 
-        // J10: myth_teste roda os casos de src/Testing pela harness; linhas [MMOTEST] e a contagem no fim.
+        // myth_teste roda os casos de src/Testing pela harness; linhas [MMOTEST] e a contagem no fim.
         [Fact]
         public void MythTesteRodaASuiteNaHarness()
         {
@@ -50,7 +50,7 @@ namespace DorsaRo.Tests
             Assert.EndsWith("fim: 2 ok, 0 falha(s)", linhas.Last());
         }
 
-        // J25: o mercador do Fenvelor recusa reliquia e chave; o resto segue a regra dele.
+        // O mercador do Fenvelor recusa reliquia e chave; o resto segue a regra dele.
         [Fact]
         public void MercadorNaoVendeReliquiaNemChave()
         {
@@ -60,7 +60,7 @@ namespace DorsaRo.Tests
             Assert.True(MerchantSellUI.CanSell(Item("CryptKey")));
         }
 
-        // J26: o guardiao do Fenvelor pula geradores em corrida mitica (servidor: Ativas; pedido: lista do cliente).
+        // O guardiao do Fenvelor pula geradores em corrida mitica (servidor: Ativas; pedido: lista do cliente).
         [Fact]
         public void GuardiaoPulaDungeonEmCorrida()
         {
@@ -99,7 +99,7 @@ namespace DorsaRo.Tests
             }
         }
 
-        // J27: reliquia feita com os atributos do Fenvelor ligados traz RelicAttrMin..RelicAttrMax pontos, e For os soma.
+        // Reliquia feita com os atributos do Fenvelor ligados traz RelicAttrMin..RelicAttrMax pontos, e For os soma.
         [Fact]
         public void ReliquiaTrazAtributosQueForSoma()
         {

@@ -25,7 +25,7 @@ namespace DorsaRo.Tests
             foreach (ItemDrop.ItemData it in itens) { P.UnequipItem(it); P.GetInventory().RemoveItem(it); }
         }
 
-        // J19: poder da reliquia no dano, armadura, bloqueio e eitr; infusao no golpe corpo a corpo.
+        // Poder da reliquia no dano, armadura, bloqueio e eitr; infusao no golpe corpo a corpo.
         [Fact]
         public void PoderDaReliquia()
         {
@@ -78,7 +78,7 @@ namespace DorsaRo.Tests
             }
         }
 
-        // J20: nome e linhas da reliquia no tooltip do inventario e no hover do item no chao; nada na bancada.
+        // Nome e linhas da reliquia no tooltip do inventario e no hover do item no chao; nada na bancada.
         [Fact]
         public void NomeETooltip()
         {
@@ -97,7 +97,7 @@ namespace DorsaRo.Tests
             finally { ZNetScene.instance.Destroy(solta.gameObject); Tira(rel); }
         }
 
-        // J21: a melhoria na bancada guarda as marcas no nivel 2; um item comum feito depois fica comum.
+        // A melhoria na bancada guarda as marcas no nivel 2; um item comum feito depois fica comum.
         [Fact]
         public void MelhoriaNaBancada()
         {
@@ -121,7 +121,7 @@ namespace DorsaRo.Tests
             finally { Tira(nova, comum); }
         }
 
-        // J22: o brilho da reliquia equipada: id no ZDO do jogador, particulas na peca e nos ossos do peito, e a limpeza.
+        // O brilho da reliquia equipada: id no ZDO do jogador, particulas na peca e nos ossos do peito, e a limpeza.
         [Fact]
         public void BrilhoDaReliquia()
         {
@@ -147,7 +147,7 @@ namespace DorsaRo.Tests
             finally { Tira(arma, peito); }
         }
 
-        // J23: o estilo de combate chega ao servidor ao nascer e de novo quando uma subida de nivel o troca.
+        // O estilo de combate chega ao servidor ao nascer e de novo quando uma subida de nivel o troca.
         [Fact]
         public void EstiloDeCombate()
         {
