@@ -104,7 +104,7 @@ namespace DorsaRo
         {
             // Without a routed RPC instance there is no world connection to carry the request.
             if (ZRoutedRpc.instance == null) { ctx.AddString("Entre em um mundo primeiro."); return; }
-            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, "Myth_Admin", cmd);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.Admin, cmd);
             ctx.AddString("Pedido enviado ao servidor; a resposta aparece na tela.");
         }
     }

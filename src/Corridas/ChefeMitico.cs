@@ -147,7 +147,7 @@ namespace DorsaRo.Corridas
             zdo.Persistent = true;
             zdo.Set(ZChefe, true);
             zdo.Set(ZGen, gerador);
-            zdo.Set("myth_nivel", nivel);
+            zdo.Set(Escalador.ZNivel, nivel);
             zdo.Set(ZHp, vida);
             zdo.Set(ZNome, Nome(b, nivel));
             if (Compat.Fenvelor.Presente)
@@ -218,7 +218,7 @@ namespace DorsaRo.Corridas
             {
                 ZDOID gen = zdo.GetZDOID(ChefeMitico.ZGen);
                 if (gen != ZDOID.None && ZRoutedRpc.instance != null)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, "Myth_ChefeMorreu", gen);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.ChefeMorreu, gen);
                 return;
             }
 

@@ -142,7 +142,7 @@ namespace DorsaRo.Corridas
             _esperando = new Pedido { B = b, Nivel = nivel, Gen = ent.Gen.m_nview.GetZDO().m_uid, G = ent.Gen,
                 Centro = ent.Centro, Tamanho = ent.Tamanho, Entrada = entrada };
             Plugin.Log.LogInfo($"[Miticas] comeco da dungeon (renascimento): {entrada:F1}.");
-            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, "Myth_Ativar",
+            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.Ativar,
                 Rede.PacoteAtivar(_esperando.Gen, b, nivel, ent.Centro, ent.Tamanho, entrada));
             p.Message(MessageHud.MessageType.TopLeft, "Ativando a Chave Mítica...", 0, null, false);
         }
@@ -168,7 +168,7 @@ namespace DorsaRo.Corridas
             {
                 try { Refazer.Refaz(pedido.G, pedido.Centro, pedido.Tamanho); }
                 catch (System.Exception e) { Plugin.Log.LogError($"[Miticas] falha ao refazer a dungeon: {e}"); }
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Myth_Refez", pedido.Gen);
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rede.Refez, pedido.Gen);
             }
             yield return new WaitForSeconds(1.5f);
             Vector3 entrada = pedido.Entrada != Vector3.zero ? pedido.Entrada
@@ -176,7 +176,7 @@ namespace DorsaRo.Corridas
             Vector3 nascer = ChefeMitico.PontoDeNascer(pedido.Centro, pedido.Tamanho, entrada);
             ZDOID chefe = ChefeMitico.Cria(pedido.B, pedido.Nivel, nascer, pedido.Gen,
                 ChefeMitico.JogadoresNaEntrada(pedido.Centro, pedido.Tamanho));
-            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, "Myth_ChefeCriado", pedido.Gen, chefe);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.ChefeCriado, pedido.Gen, chefe);
         }
 
         internal static void AoReceberLista(long sender, ZPackage pkg)

@@ -50,9 +50,9 @@ namespace DorsaRo.Corridas
             }
             // Mythic bosses carry their target health in the ZDO; the owner only enforces it here
             // when Fenvelor is absent, since Fenvelor scales bosses itself.
-            if (zdo.GetBool("myth_chefe", false))
+            if (zdo.GetBool(ChefeMitico.ZChefe, false))
             {
-                if (!DorsaRo.Compat.Fenvelor.Presente) MantemVida(zdo.GetFloat("myth_hp", 0f));
+                if (!DorsaRo.Compat.Fenvelor.Presente) MantemVida(zdo.GetFloat(ChefeMitico.ZHp, 0f));
                 return;
             }
             CorridaInfo corrida = Cliente.Em(transform.position);

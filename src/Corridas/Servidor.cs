@@ -140,7 +140,7 @@ namespace DorsaRo.Corridas
 
         static void Anuncia(long para = 0L)
         {
-            ZRoutedRpc.instance?.InvokeRoutedRPC(para, "Myth_Corridas", PacoteDaLista());
+            ZRoutedRpc.instance?.InvokeRoutedRPC(para, Rede.Lista, PacoteDaLista());
         }
 
         /// <summary>Entrega uma chave ao dono -- agora ou no proximo login.</summary>
@@ -148,7 +148,7 @@ namespace DorsaRo.Corridas
         {
             long uid = Rede.UidDe(dono);
             if (uid != 0)
-                ZRoutedRpc.instance.InvokeRoutedRPC(uid, "Myth_Chave", (int)b, nivel, msg ?? "");
+                ZRoutedRpc.instance.InvokeRoutedRPC(uid, Rede.DaChave, (int)b, nivel, msg ?? "");
             else
             {
                 Pendentes.Add((dono, b, nivel));
@@ -170,7 +170,7 @@ namespace DorsaRo.Corridas
             Pendentes.RemoveAll(p => p.Item1 == id);
             Grava();
             foreach (var (_, b, nivel) in mios)
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Myth_Chave", (int)b, nivel,
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.DaChave, (int)b, nivel,
                     "Sua Chave Mítica voltou: a corrida anterior não foi concluída.");
         }
 
@@ -193,7 +193,7 @@ namespace DorsaRo.Corridas
 
             void mi(string motivo)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Myth_Resposta", false, motivo, bioma, nivel);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.Resposta, false, motivo, bioma, nivel);
                 Plugin.Log.LogInfo($"[Miticas] ativacao recusada ({nome}, {bb} +{nivel}): {motivo}");
             }
 
@@ -251,7 +251,7 @@ namespace DorsaRo.Corridas
 
             // O chefe e criado pelo cliente do dono; se nao for registrado em 120 segundos,
             // o Tique abandona a corrida e devolve a chave.
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Myth_Resposta", true, "", bioma, nivel);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.Resposta, true, "", bioma, nivel);
             Anuncia();
 
             AvisaDentro(corrida, $"{nome} ativou uma Chave Mítica +{corrida.Nivel}: {Biomas.Nome(bb)}. Um chefe mítico despertou no fundo da dungeon.");
@@ -358,7 +358,7 @@ namespace DorsaRo.Corridas
                 DorsaRo.Reliquias.Reliquia.Spec spec = recebe[i] ? Reliquia.Sorteia(r.Bioma, r.Nivel, est) : null;
                 p.Write(spec != null);
                 spec?.Escreve(p);
-                ZRoutedRpc.instance.InvokeRoutedRPC(dentro[i].uid, "Myth_Premio", p);
+                ZRoutedRpc.instance.InvokeRoutedRPC(dentro[i].uid, Rede.Premio, p);
 
                 string k = dentro[i].id + "|" + ((int)r.Bioma);
                 if (!Melhor.TryGetValue(k, out int m) || r.Nivel > m) Melhor[k] = r.Nivel;
@@ -426,7 +426,7 @@ namespace DorsaRo.Corridas
                     if (t.Length < 3 || !Biomas.Parse(t[1], out Bioma b))
                     { Rede.Avisa(sender, "Uso: myth_chave <montanha|mistlands|cinzas|norte> <nivel>"); break; }
                     int nivel = Mathf.Max(1, Txt.I(t[2], 2));
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Myth_Chave", (int)b, nivel, "Chave criada pelo admin.");
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.DaChave, (int)b, nivel, "Chave criada pelo admin.");
                     break;
                 }
                 case "encerrar":
@@ -449,7 +449,7 @@ namespace DorsaRo.Corridas
                     Corrida r = Ativas.Find(x => Area.Dentro(onde, x.Pos, x.Tamanho));
                     if (r == null) { Rede.Avisa(sender, "Nenhuma corrida mítica onde você está."); break; }
                     if (r.Chefe == ZDOID.None) { Rede.Avisa(sender, "O chefe desta corrida ainda não foi criado."); break; }
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Myth_TrazChefe", r.Chefe);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.TrazChefe, r.Chefe);
                     break;
                 }
                 case "kit":
@@ -475,7 +475,7 @@ namespace DorsaRo.Corridas
                     }
                     p.Write(kit.Count);
                     foreach (var s in kit) s.Escreve(p);
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, "Myth_Itens", p);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.Itens, p);
                     Plugin.Log.LogInfo($"[Miticas] admin: {kit.Count} reliquia(s) de teste ({t[0]} {kb} +{nv}).");
                     break;
                 }

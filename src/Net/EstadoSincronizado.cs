@@ -10,7 +10,7 @@ namespace DorsaRo.Net
     {
         private const string RpcVersao = "DorsaRo_Version";
         private const string RpcConfig = "DorsaRo_Config";
-        private const string Versao = "0.1.3";
+        private const string Versao = Plugin.PluginVersion;
 
         // Foto da config local antes de qualquer substituição.
         private static Dictionary<ConfigDefinition, string> _foto;
@@ -72,7 +72,7 @@ namespace DorsaRo.Net
             {
                 // The network section is skipped here and again on receipt, so neither side
                 // imposes its own.
-                if (kv.Key.Section != "9 - Rede") { folhas.Add(kv); }
+                if (kv.Key.Section != Cfg.SecRede) { folhas.Add(kv); }
             }
             var pkg = new ZPackage();
             pkg.Write(folhas.Count);
@@ -109,7 +109,7 @@ namespace DorsaRo.Net
                 for (int i = 0; i < n; i++)
                 {
                     string section = pkg.ReadString(), key = pkg.ReadString(), valor = pkg.ReadString();
-                    if (section == "9 - Rede") { continue; }
+                    if (section == Cfg.SecRede) { continue; }
                     var def = new ConfigDefinition(section, key);
                     // Keys the client does not have are ignored, and one bad value logs a warning
                     // without stopping the rest.

@@ -58,7 +58,7 @@ namespace DorsaRo.Reliquias
             if (!forca && _jaEnviou && c == _enviado) return;
             _enviado = c;
             _jaEnviou = true;
-            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, "Myth_Estilo", (int)c);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.EstiloRpc, (int)c);
         }
 
         /// <summary>

@@ -59,11 +59,11 @@ namespace DorsaRo.Testing
             var arma = inv.AddItem("AtgeirHimminAfl", 1, 1, 0, 0L, "", false); // duas mãos
             var peito = inv.AddItem("ArmorCarapaceChest", 1, 1, 0, 0L, "", false);
             if (arma == null || peito == null) { T.Ok(false, "itens na mochila"); yield break; }
-            arma.m_customData["myth_relic"] = "1";
-            arma.m_customData["myth_elem"] = ((int)Elemento.Veneno).ToString();
-            arma.m_customData["myth_elem_dano"] = "10";
-            peito.m_customData["myth_relic"] = "1";
-            peito.m_customData["myth_bioma"] = ((int)Bioma.Mistlands).ToString();       // nevoa
+            arma.m_customData[Reliquia.KRelic] = "1";
+            arma.m_customData[Reliquia.KElem] = ((int)Elemento.Veneno).ToString();
+            arma.m_customData[Reliquia.KElemDano] = "10";
+            peito.m_customData[Reliquia.KRelic] = "1";
+            peito.m_customData[Reliquia.KBioma] = ((int)Bioma.Mistlands).ToString();       // nevoa
 
             p.EquipItem(arma);
             p.EquipItem(peito);
@@ -217,11 +217,11 @@ namespace DorsaRo.Testing
             var pAtm = handle != null ? Harmony.GetPatchInfo(handle) : null;
             // A prefix only counts when its Harmony owner id is this mod's. A method missing on
             // the Fenvelor side gives a null patch info and fails the check.
-            T.Ok(pAtm != null && pAtm.Prefixes.Any(x => x.owner == "com.fenvelor.miticas"),
+            T.Ok(pAtm != null && pAtm.Prefixes.Any(x => x.owner == Plugin.PluginId),
                  "o guardiao do Fenvelor (servidor) pula dungeon em corrida");
             var onSpawn = AccessTools.Method(ks, "OnSpawnRequest");
             var pOn = onSpawn != null ? Harmony.GetPatchInfo(onSpawn) : null;
-            T.Ok(pOn != null && pOn.Prefixes.Any(x => x.owner == "com.fenvelor.miticas"),
+            T.Ok(pOn != null && pOn.Prefixes.Any(x => x.owner == Plugin.PluginId),
                  "o pedido de chefe do Fenvelor (cliente) e barrado em corrida");
         }
 
@@ -462,9 +462,9 @@ namespace DorsaRo.Testing
             if (m == null) { T.Ok(false, "ItemBonuses.For do Fenvelor"); yield break; }
 
             var re = Cria("HelmetCarapace");
-            re.m_customData["myth_relic"] = "1";
-            re.m_customData["myth_mult"] = "1.2";
-            re.m_customData["myth_attr"] = "3:2";
+            re.m_customData[Reliquia.KRelic] = "1";
+            re.m_customData[Reliquia.KMult] = "1.2";
+            re.m_customData[Reliquia.KAttr] = "3:2";
             var peca = new object[] { re };
             // The first call is kept outside the timer, so one-time setup costs do not count.
             m.Invoke(null, peca); // aquece
@@ -679,17 +679,17 @@ namespace DorsaRo.Testing
             // difference in values comes only from the relic data.
             var ref1 = Cria("SwordMistwalker");
             var normal = Cria("SwordMistwalker");
-            ref1.m_customData["myth_relic"] = "1";
-            ref1.m_customData["myth_mult"] = "1.4";
-            ref1.m_customData["myth_attr"] = "0:2"; // +2 de Vitalidade
+            ref1.m_customData[Reliquia.KRelic] = "1";
+            ref1.m_customData[Reliquia.KMult] = "1.4";
+            ref1.m_customData[Reliquia.KAttr] = "0:2"; // +2 de Vitalidade
             float baseD = normal.GetDamage().GetTotalDamage();
             float b = ref1.GetDamage().GetTotalDamage();
             T.Perto(baseD * 1.4f, b, 0.5f, "dano da reliquia x1,4 (" + baseD.ToString("0") + " -> " + b.ToString("0") + ")");
 
             var ref2 = Cria("HelmetCarapace");
             var carapaca = Cria("HelmetCarapace");
-            ref2.m_customData["myth_relic"] = "1";
-            ref2.m_customData["myth_mult"] = "1.4";
+            ref2.m_customData[Reliquia.KRelic] = "1";
+            ref2.m_customData[Reliquia.KMult] = "1.4";
             T.Perto(carapaca.GetArmor() * 1.4f, ref2.GetArmor(), 0.05f, "armadura da reliquia x1,4");
 
             // Index 0 of the Fenvelor bonus array is Vitality. The "0:2" attribute must add at
@@ -720,7 +720,7 @@ namespace DorsaRo.Testing
         static IEnumerator ForaDaVenda()
         {
             var spada = Cria("SwordMistwalker");
-            spada.m_customData["myth_relic"] = "1";
+            spada.m_customData[Reliquia.KRelic] = "1";
             T.Ok(!T.MercadorVende(spada), "reliquia nao aparece para vender");
             T.Ok(!T.MercadorVende(Cria(Biomas.Prefab(Bioma.Cinzas))), "chave nao aparece para vender");
             yield break;
@@ -824,13 +824,13 @@ namespace DorsaRo.Testing
             Cliente.Corridas.Add(info);
             // Waits for "myth_nivel" to reach 5 on the creature's ZDO, meaning scaling has been
             // applied. A creature destroyed meanwhile fails the wait.
-            yield return T.EsperaAte(() => c != null && c.m_nview.GetZDO().GetInt("myth_nivel", 0) == 5, 6f, "escala aplicada");
+            yield return T.EsperaAte(() => c != null && c.m_nview.GetZDO().GetInt(Escalador.ZNivel, 0) == 5, 6f, "escala aplicada");
             if (c != null) T.Perto(original * Escala.Vida(5), c.GetMaxHealth(), 1f, "vida x" + Escala.Vida(5).ToString("0.00") + " dentro da corrida");
 
             Cliente.Corridas.Remove(info);
             // When the run is removed, "myth_nivel" has to fall back to 0 and the health to return
             // to the original value.
-            yield return T.EsperaAte(() => c != null && c.m_nview.GetZDO().GetInt("myth_nivel", 0) == 0, 6f, "escala desfeita");
+            yield return T.EsperaAte(() => c != null && c.m_nview.GetZDO().GetInt(Escalador.ZNivel, 0) == 0, 6f, "escala desfeita");
             if (c != null) T.Perto(original, c.GetMaxHealth(), 1f, "vida volta ao normal quando a corrida acaba");
             if (c != null) ZNetScene.instance.Destroy(c.gameObject);
         }

@@ -174,8 +174,8 @@ namespace DorsaRo.Testing
             var s = Reliquia.Cria(Bioma.Mistlands, 10, "StaffFireball", 3);
             T.Ok(s != null, "reliquia de cajado criada");
             if (s == null) yield break;
-            T.Ok(!s.Dados.ContainsKey("myth_elem"), "cajado sem infusao elemental");
-            T.Perto(Escala.EconomiaEitr(10), Txt.F(s.Dados.TryGetValue("myth_eitr", out string e) ? e : "0", 0f),
+            T.Ok(!s.Dados.ContainsKey(Reliquia.KElem), "cajado sem infusao elemental");
+            T.Perto(Escala.EconomiaEitr(10), Txt.F(s.Dados.TryGetValue(Reliquia.KEitr, out string e) ? e : "0", 0f),
                 0.001f, "economia de eitr pelo nivel");
 
             ItemDrop.ItemData rel = Reliquia.Materializa(p, s);
@@ -200,12 +200,12 @@ namespace DorsaRo.Testing
                 // Level 50 goes past the cap, so the stored saving must equal StaffEitrMax clamped
                 // to 0..1.
                 T.Perto(Mathf.Clamp01(Cfg.StaffEitrMax.Value),
-                    Txt.F(alto.Dados["myth_eitr"], 0f), 0.001f, "economia para no teto");
+                    Txt.F(alto.Dados[Reliquia.KEitr], 0f), 0.001f, "economia para no teto");
                 // Espada nao recebe economia.
                 var espada = Reliquia.Cria(Bioma.Mistlands, 10, "SwordMistwalker", 3);
                 // Only staffs skip the elemental infusion and get the eitr saving; melee weapons
                 // keep the infusion.
-                T.Ok(espada.Dados.ContainsKey("myth_elem") && !espada.Dados.ContainsKey("myth_eitr"),
+                T.Ok(espada.Dados.ContainsKey(Reliquia.KElem) && !espada.Dados.ContainsKey(Reliquia.KEitr),
                     "espada segue com infusao e sem economia");
             }
             finally
