@@ -60,16 +60,16 @@ namespace DorsaRo
                     Pede("chave " + args[1] + " " + args[2], args.Context);
                 });
             // Os mesmos comandos registrados com os prefixos "myth_" e "mith_".
-            foreach (string sep in new[] { "myth_", "mith_" })
+            foreach (string prefixo in new[] { "myth_", "mith_" })
             {
-                new Terminal.ConsoleCommand(sep + "kit", "Admin: armaduras e capas reliquia do bioma. Uso: myth_kit <montanha|mistlands|cinzas|norte> [nivel=5]",
+                new Terminal.ConsoleCommand(prefixo + "kit", "Admin: armaduras e capas reliquia do bioma. Uso: myth_kit <montanha|mistlands|cinzas|norte> [nivel=5]",
                     (Terminal.ConsoleEventArgs args) =>
                     {
                         if (args.Length < 2) { args.Context.AddString("Uso: myth_kit <montanha|mistlands|cinzas|norte> [nivel]"); return; }
                         // Level defaults to 5 when omitted, the same default as the armas command.
                         Pede("kit " + args[1] + " " + (args.Length >= 3 ? args[2] : "5"), args.Context);
                     });
-                new Terminal.ConsoleCommand(sep + "armas", "Admin: armas, cajados, arcos, bestas e escudos reliquia do bioma, cada arma com um elemento. Uso: myth_armas <bioma> [nivel=5]",
+                new Terminal.ConsoleCommand(prefixo + "armas", "Admin: armas, cajados, arcos, bestas e escudos reliquia do bioma, cada arma com um elemento. Uso: myth_armas <bioma> [nivel=5]",
                     (Terminal.ConsoleEventArgs args) =>
                     {
                         if (args.Length < 2) { args.Context.AddString("Uso: myth_armas <montanha|mistlands|cinzas|norte> [nivel]"); return; }

@@ -51,20 +51,20 @@ namespace DorsaRo.Core
         public static void CaixaDe(DungeonGenerator g,
             out Vector3 centro, out Vector3 tamanho)
         {
-            Vector3 dentro = g.transform.position;
-            Vector3 zona = ZoneSystem.GetZonePos(ZoneSystem.GetZone(dentro));
+            Vector3 gerador = g.transform.position;
+            Vector3 zona = ZoneSystem.GetZonePos(ZoneSystem.GetZone(gerador));
 
-            Vector3 zone = g.m_zoneSize;
+            Vector3 tamanhoZona = g.m_zoneSize;
 
             // The centre is the centre of the generator's zone, but at the generator's height.
-            centro = new Vector3(zona.x, dentro.y, zona.z);
+            centro = new Vector3(zona.x, gerador.y, zona.z);
 
             // For example, with m_zoneSize (64,64,64) the box is 84 wide, 168 tall and 84 deep.
             // The height is doubled because the box extends half of it above and half below.
             tamanho = new Vector3(
-                Mathf.Max(64f, zone.x) + 20f,
-                Mathf.Max(80f, zone.y + 20f) * 2f,
-                Mathf.Max(64f, zone.z) + 20f);
+                Mathf.Max(64f, tamanhoZona.x) + 20f,
+                Mathf.Max(80f, tamanhoZona.y + 20f) * 2f,
+                Mathf.Max(64f, tamanhoZona.z) + 20f);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace DorsaRo.Corridas
     {
         private sealed class Pedido
         {
-            public Bioma B; public int Nivel; public ZDOID Gen; public DungeonGenerator G;
+            public Bioma Bioma; public int Nivel; public ZDOID Gerador; public DungeonGenerator Gen;
             public Vector3 Centro, Tamanho, Entrada;
         }
         private static Pedido _esperando;
@@ -60,14 +60,14 @@ namespace DorsaRo.Corridas
             {
                 var nv = g != null ? g.m_nview : null;
                 if (nv == null || !nv.IsValid()) continue;
-                Area.CaixaDe(g, out Vector3 c2, out Vector3 t2);
+                Area.CaixaDe(g, out Vector3 centro, out Vector3 tamanho);
                 bool mitica = Biomas.DoTema(g.m_themes, out Bioma bioma);
                 bool interior = g.transform.position.y > 3000f;
-                bool dentro = Area.Dentro(pos, c2, t2);
+                bool dentro = Area.Dentro(pos, centro, tamanho);
                 bool naEntrada = interior
-                    ? !dentro && Area.NaColuna(pos, c2, t2, 0f) && pos.y < 3000f
-                    : !dentro && Area.NaColuna(pos, c2, t2, 40f);
-                l.Add(new Achado { Gen = g, Centro = c2, Tamanho = t2,
+                    ? !dentro && Area.NaColuna(pos, centro, tamanho, 0f) && pos.y < 3000f
+                    : !dentro && Area.NaColuna(pos, centro, tamanho, 40f);
+                l.Add(new Achado { Gen = g, Centro = centro, Tamanho = tamanho,
                     Mitica = mitica, Bioma = bioma, Interior = interior,
                     Dentro = dentro, NaEntrada = naEntrada,
                     Distancia = Vector3.Distance(pos, g.transform.position) });
@@ -139,11 +139,11 @@ namespace DorsaRo.Corridas
             inv.RemoveItem(chave);
 
             Vector3 entrada = EntradaDe(ent.Centro, ent.Tamanho, onde);
-            _esperando = new Pedido { B = b, Nivel = nivel, Gen = ent.Gen.m_nview.GetZDO().m_uid, G = ent.Gen,
+            _esperando = new Pedido { Bioma = b, Nivel = nivel, Gerador = ent.Gen.m_nview.GetZDO().m_uid, Gen = ent.Gen,
                 Centro = ent.Centro, Tamanho = ent.Tamanho, Entrada = entrada };
             Plugin.Log.LogInfo($"[Miticas] comeco da dungeon (renascimento): {entrada:F1}.");
             ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.Ativar,
-                Rede.PacoteAtivar(_esperando.Gen, b, nivel, ent.Centro, ent.Tamanho, entrada));
+                Rede.PacoteAtivar(_esperando.Gerador, b, nivel, ent.Centro, ent.Tamanho, entrada));
             p.Message(MessageHud.MessageType.TopLeft, "Ativando a Chave Mítica...", 0, null, false);
         }
 
@@ -164,19 +164,19 @@ namespace DorsaRo.Corridas
 
         private static IEnumerator Comeca(Pedido pedido)
         {
-            if (pedido.G != null)
+            if (pedido.Gen != null)
             {
-                try { Refazer.Refaz(pedido.G, pedido.Centro, pedido.Tamanho); }
+                try { Refazer.Refaz(pedido.Gen, pedido.Centro, pedido.Tamanho); }
                 catch (System.Exception e) { Plugin.Log.LogError($"[Miticas] falha ao refazer a dungeon: {e}"); }
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rede.Refez, pedido.Gen);
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rede.Refez, pedido.Gerador);
             }
             yield return new WaitForSeconds(1.5f);
             Vector3 entrada = pedido.Entrada != Vector3.zero ? pedido.Entrada
-                : pedido.G != null ? pedido.G.transform.position : pedido.Centro;
+                : pedido.Gen != null ? pedido.Gen.transform.position : pedido.Centro;
             Vector3 nascer = ChefeMitico.PontoDeNascer(pedido.Centro, pedido.Tamanho, entrada);
-            ZDOID chefe = ChefeMitico.Cria(pedido.B, pedido.Nivel, nascer, pedido.Gen,
+            ZDOID chefe = ChefeMitico.Cria(pedido.Bioma, pedido.Nivel, nascer, pedido.Gerador,
                 ChefeMitico.JogadoresNaEntrada(pedido.Centro, pedido.Tamanho));
-            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.ChefeCriado, pedido.Gen, chefe);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Rede.Servidor, Rede.ChefeCriado, pedido.Gerador, chefe);
         }
 
         internal static void AoReceberLista(long sender, ZPackage pkg)
@@ -204,7 +204,7 @@ namespace DorsaRo.Corridas
             if (!ok)
             {
                 if (p != null)
-                    Chaves.Chaves.Entrega(p, pedido != null ? pedido.B : (Bioma)bioma, pedido != null ? pedido.Nivel : nivel);
+                    Chaves.Chaves.Entrega(p, pedido != null ? pedido.Bioma : (Bioma)bioma, pedido != null ? pedido.Nivel : nivel);
                 if (p != null) p.Message(MessageHud.MessageType.Center, msg, 0, null, false);
                 return;
             }

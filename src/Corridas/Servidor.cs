@@ -165,11 +165,11 @@ namespace DorsaRo.Corridas
             Anuncia(sender);
 
             if (id == null) return;
-            var mios = Pendentes.FindAll(p => p.Item1 == id);
-            if (mios.Count == 0) return;
+            var chaves = Pendentes.FindAll(p => p.Item1 == id);
+            if (chaves.Count == 0) return;
             Pendentes.RemoveAll(p => p.Item1 == id);
             Grava();
-            foreach (var (_, b, nivel) in mios)
+            foreach (var (_, b, nivel) in chaves)
                 ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.DaChave, (int)b, nivel,
                     "Sua Chave Mítica voltou: a corrida anterior não foi concluída.");
         }
@@ -191,27 +191,27 @@ namespace DorsaRo.Corridas
             string nome;
             string id = Rede.IdDe(sender, out nome);
 
-            void mi(string motivo)
+            void Recusa(string motivo)
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rede.Resposta, false, motivo, bioma, nivel);
                 Plugin.Log.LogInfo($"[Miticas] ativacao recusada ({nome}, {bb} +{nivel}): {motivo}");
             }
 
-            if (!Cfg.Enabled.Value) { mi("As dungeons míticas estão desligadas neste servidor."); return; }
-            if (id == null)         { mi("Não reconheci você no servidor."); return; }
+            if (!Cfg.Enabled.Value) { Recusa("As dungeons míticas estão desligadas neste servidor."); return; }
+            if (id == null)         { Recusa("Não reconheci você no servidor."); return; }
 
             // A dungeon TEM que ser aquela do tema: sem isso da para fabricar o chefe de um
             // bioma facil numa dungeon comum.
             var z = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(gerador) : null;
             if (z == null)
-            { mi("Não achei esta dungeon no servidor. Tente de novo mais perto do centro dela."); return; }
+            { Recusa("Não achei esta dungeon no servidor. Tente de novo mais perto do centro dela."); return; }
 
             if (TemaDoGerador(z, out Room.Theme tema))
             {
                 if (!Biomas.DoTema(tema, out Bioma esperado))
-                { mi("Este tipo de dungeon não tem versão mítica."); return; }
+                { Recusa("Este tipo de dungeon não tem versão mítica."); return; }
                 if (esperado != bb)
-                { mi($"Esta chave é da {Biomas.Nome(bb)}; esta dungeon é da {Biomas.Nome(esperado)}."); return; }
+                { Recusa($"Esta chave é da {Biomas.Nome(bb)}; esta dungeon é da {Biomas.Nome(esperado)}."); return; }
             }
             else
             {
@@ -220,14 +220,14 @@ namespace DorsaRo.Corridas
             }
 
             if (Ativas.Exists(r => r.Gerador == gerador))
-            { mi("Esta dungeon já está numa corrida mítica."); return; }
+            { Recusa("Esta dungeon já está numa corrida mítica."); return; }
 
             // Dungeon com algum jogador dentro nao pode virar mitica -- todo mundo precisa sair.
             if (tamanho.x > 0f)
             {
                 var probe = new Corrida { Pos = pos, Tamanho = tamanho };
-                foreach (var (_, dn, jn) in Dentro(probe))
-                { mi($"{jn} ainda está dentro da dungeon. Todos precisam sair para ela se refazer."); return; }
+                foreach (var (_, _, quem) in Dentro(probe))
+                { Recusa($"{quem} ainda está dentro da dungeon. Todos precisam sair para ela se refazer."); return; }
             }
 
             var corrida = new Corrida
@@ -459,18 +459,18 @@ namespace DorsaRo.Corridas
                     // "armas" o resto; as armas recebem um indice de 0 a 7.
                     if (t.Length < 2 || !Biomas.Parse(t[1], out Bioma kb)) { Rede.Avisa(sender, $"Uso: myth_{t[0]} <montanha|mistlands|cinzas|norte> [nivel]"); break; }
                     int nv = t.Length >= 3 ? Mathf.Max(1, Txt.I(t[2], 5)) : 5;
-                    bool so_arma = t[0] == "armas";
+                    bool soArma = t[0] == "armas";
                     var p = new ZPackage();
                     var kit = new List<DorsaRo.Reliquias.Reliquia.Spec>();
                     int slot = 0;
                     foreach (string prefab in DorsaRo.Reliquias.Pool.Do(kb))
                     {
-                        var dai = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
-                        var tp  = dai.m_shared.m_itemType;
-                        bool armadura = tp == ItemDrop.ItemData.ItemType.Helmet || tp == ItemDrop.ItemData.ItemType.Chest
-                                     || tp == ItemDrop.ItemData.ItemType.Legs   || tp == ItemDrop.ItemData.ItemType.Shoulder;
-                        if (so_arma == armadura) continue;
-                        var dado = DorsaRo.Reliquias.Reliquia.Cria(kb, nv, prefab, so_arma && dai.IsWeapon() ? slot++ % 8 : -1);
+                        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
+                        var tipo = item.m_shared.m_itemType;
+                        bool armadura = tipo == ItemDrop.ItemData.ItemType.Helmet || tipo == ItemDrop.ItemData.ItemType.Chest
+                                     || tipo == ItemDrop.ItemData.ItemType.Legs   || tipo == ItemDrop.ItemData.ItemType.Shoulder;
+                        if (soArma == armadura) continue;
+                        var dado = DorsaRo.Reliquias.Reliquia.Cria(kb, nv, prefab, soArma && item.IsWeapon() ? slot++ % 8 : -1);
                         if (dado != null) kit.Add(dado);
                     }
                     p.Write(kit.Count);

@@ -291,7 +291,7 @@ namespace DorsaRo.Reliquias
                 return;
             }
             // Só o dono escreve no ZDO; todos leem.
-            ZDO zDO = _nview.GetZDO();
+            ZDO zdo = _nview.GetZDO();
             if (_nview.IsOwner() && _humano != null)
             {
                 int achado = -1;
@@ -309,9 +309,9 @@ namespace DorsaRo.Reliquias
                 }
                 // Writes only when the value changed, so an unchanged id never touches the ZDO on
                 // each one-second tick.
-                if (zDO.GetInt(Chave, -1) != achado) { zDO.Set(Chave, achado); }
+                if (zdo.GetInt(Chave, -1) != achado) { zdo.Set(Chave, achado); }
             }
-            int cor = zDO.GetInt(Chave, -1);
+            int cor = zdo.GetInt(Chave, -1);
             // Runs on every client, owner or not, so each one rebuilds only when the id in the ZDO
             // changes; -1 means nothing is shown and also matches the initial state, so nothing is
             // built until a relic appears.
@@ -353,9 +353,9 @@ namespace DorsaRo.Reliquias
             // and other pieces use their own mesh.
             if (armadura && (tipo == ItemDrop.ItemData.ItemType.Chest || tipo == ItemDrop.ItemData.ItemType.Legs || tipo == ItemDrop.ItemData.ItemType.Shoulder))
             {
-                foreach ((string base_, float raio) in OssosDe(tipo))
+                foreach ((string nomeOsso, float raio) in OssosDe(tipo))
                 {
-                    Transform osso = Osso(vis.transform, base_);
+                    Transform osso = Osso(vis.transform, nomeOsso);
                     if (osso == null) { continue; }
                     // Local copies so each lambda keeps its own bone and radius instead of the
                     // last one from the loop.
@@ -370,7 +370,7 @@ namespace DorsaRo.Reliquias
                     // A malha da peça: MeshRenderer, ou SkinnedMeshRenderer cujo osso raiz
                     // é da própria peça.
                     bool ehMalha = r is MeshRenderer ||
-                        (r is SkinnedMeshRenderer y && (y.rootBone == null || y.rootBone.IsChildOf(peca.transform)));
+                        (r is SkinnedMeshRenderer smr && (smr.rootBone == null || smr.rootBone.IsChildOf(peca.transform)));
                     if (!ehMalha) { continue; }
                     Renderer malha = r;
                     lista.Add(c => Particulas.Cria(c, malha, armadura ? 0.5f : 1f));

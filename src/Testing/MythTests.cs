@@ -212,14 +212,14 @@ namespace DorsaRo.Testing
             T.Ok(ZDOMan.instance.GetZDO(depois) == null, "o chefe de dungeon do Fenvelor sai de dentro da corrida");
             Cliente.Corridas.Remove(info);
             // Os dois prefixos de DungeonKeeper: um no servidor (Handle), outro no cliente (OnSpawnRequest).
-            var ks = Compat.Fenvelor.Tipo("ValheimMMO.Dungeons.DungeonKeeper");
-            var handle = AccessTools.Method(ks, "Handle");
-            var pAtm = handle != null ? Harmony.GetPatchInfo(handle) : null;
+            var keeper = Compat.Fenvelor.Tipo("ValheimMMO.Dungeons.DungeonKeeper");
+            var handle = AccessTools.Method(keeper, "Handle");
+            var pHandle = handle != null ? Harmony.GetPatchInfo(handle) : null;
             // A prefix only counts when its Harmony owner id is this mod's. A method missing on
             // the Fenvelor side gives a null patch info and fails the check.
-            T.Ok(pAtm != null && pAtm.Prefixes.Any(x => x.owner == Plugin.PluginId),
+            T.Ok(pHandle != null && pHandle.Prefixes.Any(x => x.owner == Plugin.PluginId),
                  "o guardiao do Fenvelor (servidor) pula dungeon em corrida");
-            var onSpawn = AccessTools.Method(ks, "OnSpawnRequest");
+            var onSpawn = AccessTools.Method(keeper, "OnSpawnRequest");
             var pOn = onSpawn != null ? Harmony.GetPatchInfo(onSpawn) : null;
             T.Ok(pOn != null && pOn.Prefixes.Any(x => x.owner == Plugin.PluginId),
                  "o pedido de chefe do Fenvelor (cliente) e barrado em corrida");
@@ -340,9 +340,9 @@ namespace DorsaRo.Testing
         /// </summary>
         static string Assinatura(DungeonGenerator g)
         {
-            g.m_nview.GetZDO().GetByteArray(ZDOVars.s_roomData, out var skalad);
-            if (skalad == null) return "";
-            return System.Convert.ToBase64String(MD5.Create().ComputeHash(skalad));
+            g.m_nview.GetZDO().GetByteArray(ZDOVars.s_roomData, out var dados);
+            if (dados == null) return "";
+            return System.Convert.ToBase64String(MD5.Create().ComputeHash(dados));
         }
 
         static List<ZDOID> ConteudoDe(Vector3 centro, Vector3 tam, HashSet<int> prefabs)
@@ -719,9 +719,9 @@ namespace DorsaRo.Testing
 
         static IEnumerator ForaDaVenda()
         {
-            var spada = Cria("SwordMistwalker");
-            spada.m_customData[Reliquia.KRelic] = "1";
-            T.Ok(!T.MercadorVende(spada), "reliquia nao aparece para vender");
+            var espada = Cria("SwordMistwalker");
+            espada.m_customData[Reliquia.KRelic] = "1";
+            T.Ok(!T.MercadorVende(espada), "reliquia nao aparece para vender");
             T.Ok(!T.MercadorVende(Cria(Biomas.Prefab(Bioma.Cinzas))), "chave nao aparece para vender");
             yield break;
         }
