@@ -32,9 +32,8 @@ namespace DorsaRo.Compat
 
                 // Presence is tested only by the plugin's GUID in the BepInEx chainloader, not by
                 // loading any of its types.
-                bool presente = Chainloader.PluginInfos.ContainsKey(Guid);
-                _presente = presente;
-                return presente;
+                _presente = Chainloader.PluginInfos.ContainsKey(Guid);
+                return _presente.Value;
             }
         }
 

@@ -140,7 +140,7 @@ namespace DorsaRo.Corridas
                 return ZDOID.None;
             }
 
-            float porJogador = Compat.Fenvelor.Presente ? 1f : 1f + Mathf.Max(0f, Cfg.BossPerPlayer.Value) * Mathf.Max(0, jogadores - 1);
+            float porJogador = Fenvelor.Presente ? 1f : 1f + Mathf.Max(0f, Cfg.BossPerPlayer.Value) * Mathf.Max(0, jogadores - 1);
             float vida = VidaBase(b) * Escala.Vida(nivel) * porJogador;
 
             ZDO zdo = nv.GetZDO();
@@ -150,7 +150,7 @@ namespace DorsaRo.Corridas
             zdo.Set(Escalador.ZNivel, nivel);
             zdo.Set(ZHp, vida);
             zdo.Set(ZNome, Nome(b, nivel));
-            if (Compat.Fenvelor.Presente)
+            if (Fenvelor.Presente)
                 zdo.Set("mmo_boss_basehp", VidaBase(b) * Escala.Vida(nivel));
 
             c.SetLevel(3);

@@ -379,12 +379,11 @@ namespace DorsaRo.Corridas
         internal static long UidDe(string id)
         {
             if (id == null || ZNet.instance == null) return 0;
-            string n;
             // The local id matches only when a local player exists, so a dedicated server never
             // maps an id to itself.
-            if (IdDe(MeuId, out n) == id && Player.m_localPlayer != null) return MeuId;
+            if (IdDe(MeuId, out _) == id && Player.m_localPlayer != null) return MeuId;
             foreach (ZNetPeer p in ZNet.instance.GetPeers())
-                if (p != null && p.IsReady() && IdDe(p.m_uid, out n) == id) return p.m_uid;
+                if (p != null && p.IsReady() && IdDe(p.m_uid, out _) == id) return p.m_uid;
             return 0;
         }
 

@@ -160,8 +160,7 @@ namespace DorsaRo.Corridas
         {
             if (!Rede.SouServidor) return;
             GaranteCarregado();
-            string st;
-            string id = Rede.IdDe(sender, out st);
+            string id = Rede.IdDe(sender, out _);
             Anuncia(sender);
 
             if (id == null) return;
@@ -264,7 +263,7 @@ namespace DorsaRo.Corridas
         {
             tema = 0;
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
-            var g = prefab != null ? prefab.GetComponentInChildren<global::DungeonGenerator>(true) : null;
+            var g = prefab != null ? prefab.GetComponentInChildren<DungeonGenerator>(true) : null;
             if (g == null) return false;
             tema = g.m_themes;
             return true;
@@ -354,8 +353,8 @@ namespace DorsaRo.Corridas
                 p.Write(r.Nivel);
                 p.Write(Escala.Ouro(r.Nivel));
                 // A reliquia sai no estilo de cada jogador.
-                DorsaRo.Reliquias.Categoria est = DorsaRo.Reliquias.Estilo.De(dentro[i].uid);
-                DorsaRo.Reliquias.Reliquia.Spec spec = recebe[i] ? Reliquia.Sorteia(r.Bioma, r.Nivel, est) : null;
+                Categoria est = Estilo.De(dentro[i].uid);
+                Reliquia.Spec spec = recebe[i] ? Reliquia.Sorteia(r.Bioma, r.Nivel, est) : null;
                 p.Write(spec != null);
                 spec?.Escreve(p);
                 ZRoutedRpc.instance.InvokeRoutedRPC(dentro[i].uid, Rede.Premio, p);
@@ -461,16 +460,16 @@ namespace DorsaRo.Corridas
                     int nv = t.Length >= 3 ? Mathf.Max(1, Txt.I(t[2], 5)) : 5;
                     bool soArma = t[0] == "armas";
                     var p = new ZPackage();
-                    var kit = new List<DorsaRo.Reliquias.Reliquia.Spec>();
+                    var kit = new List<Reliquia.Spec>();
                     int slot = 0;
-                    foreach (string prefab in DorsaRo.Reliquias.Pool.Do(kb))
+                    foreach (string prefab in Pool.Do(kb))
                     {
                         var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
                         var tipo = item.m_shared.m_itemType;
                         bool armadura = tipo == ItemDrop.ItemData.ItemType.Helmet || tipo == ItemDrop.ItemData.ItemType.Chest
                                      || tipo == ItemDrop.ItemData.ItemType.Legs   || tipo == ItemDrop.ItemData.ItemType.Shoulder;
                         if (soArma == armadura) continue;
-                        var dado = DorsaRo.Reliquias.Reliquia.Cria(kb, nv, prefab, soArma && item.IsWeapon() ? slot++ % 8 : -1);
+                        var dado = Reliquia.Cria(kb, nv, prefab, soArma && item.IsWeapon() ? slot++ % 8 : -1);
                         if (dado != null) kit.Add(dado);
                     }
                     p.Write(kit.Count);

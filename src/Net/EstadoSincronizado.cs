@@ -67,7 +67,7 @@ namespace DorsaRo.Net
         {
             if (!Cfg.ConfigSync.Value || rpc == null || ZNet.instance == null || !ZNet.instance.IsServer()) { return; }
             // Toda a config, menos a seção de rede, que cada um decide por si.
-            var folhas = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ConfigDefinition, ConfigEntryBase>>();
+            var folhas = new List<KeyValuePair<ConfigDefinition, ConfigEntryBase>>();
             foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in Plugin.Instance.Config)
             {
                 // The network section is skipped here and again on receipt, so neither side

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 namespace DorsaRo.Reliquias
@@ -321,7 +322,7 @@ namespace DorsaRo.Reliquias
             if (cor < 0 || _criadores == null) { return; }
             // One object per creator, each built with the same id; entries can be null when no
             // source prefab is found.
-            _particulas = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(_criadores, (c) => c(cor)));
+            _particulas = _criadores.Select(c => c(cor)).ToArray();
         }
 
         private void Limpa()

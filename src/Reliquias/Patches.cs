@@ -164,7 +164,7 @@ namespace DorsaRo.Reliquias
             // about half of hits.
             if (hit.m_statusEffectHash != 0 || UnityEngine.Random.value >= 0.5f) return;
             StatusEffect se = ObjectDB.instance != null
-                ? ObjectDB.instance.GetStatusEffect(StringExtensionMethods.GetStableHashCode(nome))
+                ? ObjectDB.instance.GetStatusEffect(nome.GetStableHashCode())
                 : null;
             if (se != null) hit.m_statusEffectHash = se.NameHash();
         }

@@ -93,7 +93,7 @@ internal static class DuoTests
         // Sector objects come back in two lists. Merging them means objects near the edge of the
         // simulated area are also checked.
         lista.AddRange(fora);
-        var pecas = DorsaRo.Corridas.Refazer.PrefabsDaDungeon(gen);
+        var pecas = Refazer.PrefabsDaDungeon(gen);
         foreach (var z in lista)
         {
             if (z == null || !Area.Dentro(z.GetPosition(), dungeon.Centro, dungeon.Tamanho)) continue;

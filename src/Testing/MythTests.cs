@@ -212,7 +212,7 @@ namespace DorsaRo.Testing
             T.Ok(ZDOMan.instance.GetZDO(depois) == null, "o chefe de dungeon do Fenvelor sai de dentro da corrida");
             Cliente.Corridas.Remove(info);
             // Os dois prefixos de DungeonKeeper: um no servidor (Handle), outro no cliente (OnSpawnRequest).
-            var keeper = Compat.Fenvelor.Tipo("ValheimMMO.Dungeons.DungeonKeeper");
+            var keeper = Fenvelor.Tipo("ValheimMMO.Dungeons.DungeonKeeper");
             var handle = AccessTools.Method(keeper, "Handle");
             var pHandle = handle != null ? Harmony.GetPatchInfo(handle) : null;
             // A prefix only counts when its Harmony owner id is this mod's. A method missing on
@@ -457,7 +457,7 @@ namespace DorsaRo.Testing
         {
             // Compares the relic bonus lookup against a time budget. 5000 calls in under 100 ms
             // means about 0.02 ms per recalculation.
-            var m = AccessTools.Method(Compat.Fenvelor.Tipo("ValheimMMO.Progression.ItemBonuses"),
+            var m = AccessTools.Method(Fenvelor.Tipo("ValheimMMO.Progression.ItemBonuses"),
                          "For", new[] { typeof(ItemDrop.ItemData) });
             if (m == null) { T.Ok(false, "ItemBonuses.For do Fenvelor"); yield break; }
 

@@ -46,8 +46,7 @@ namespace DorsaRo.Testing
         /// Gives null when the harness is absent, so a caller yielding it waits nothing.
         /// </summary>
         public static IEnumerator Espera(float s) => (IEnumerator)Chama("Espera", new[] { typeof(float) }, s);
-        public static IEnumerator
-            EsperaAte(Func<bool> c, float lim, string oq)
+        public static IEnumerator EsperaAte(Func<bool> c, float lim, string oq)
             => (IEnumerator)Chama("EsperaAte", new[] { typeof(Func<bool>), typeof(float), typeof(string) }, c, lim, oq);
 
         public static int[] BonusDoFenvelor(ItemDrop.ItemData item)
