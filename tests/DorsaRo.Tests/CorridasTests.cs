@@ -44,10 +44,10 @@ namespace DorsaRo.Tests
         /// <summary>Uma chave usada do inventario; devolve o que o HUD mostrou.</summary>
         static string Usa(ItemDrop.ItemData chave, float segundos = 0.2f)
         {
-            int n0 = Hud.Count;
+            int antes = Hud.Count;
             Eu.UseItem(Inv, chave, true);
             GameHost.Frames(segundos);
-            return string.Join("\n", Hud.Skip(n0));
+            return string.Join("\n", Hud.Skip(antes));
         }
 
         /// <summary>Corrida como o jogador a comeca: chave do admin, usada na entrada de DvergrTown.</summary>
@@ -164,9 +164,9 @@ namespace DorsaRo.Tests
         public void MythAquiListaAsDungeons()
         {
             Vai(Entrada("DvergrTown"));
-            int n0 = Console.instance.m_chatBuffer.Count;
+            int antes = Console.instance.m_chatBuffer.Count;
             _jogo.Digita("myth_aqui", 0.1f);
-            var linhas = Console.instance.m_chatBuffer.Skip(n0).ToList();
+            var linhas = Console.instance.m_chatBuffer.Skip(antes).ToList();
             Assert.Contains(linhas, l => l.StartsWith("  DG_DvergrTown") && l.Contains("entrada=True") && l.Contains("Terras Nebulosas"));
             Assert.Contains(linhas, l => l.StartsWith("  DG_Crypt") && l.Contains("entrada=False") && l.Contains("sem mitica"));
             foreach (DungeonGenerator g in Object.FindObjectsByType<DungeonGenerator>(FindObjectsSortMode.None))
@@ -178,9 +178,9 @@ namespace DorsaRo.Tests
         [Fact]
         public void MythChefeTrazOChefe()
         {
-            int n0 = Hud.Count;
+            int antes = Hud.Count;
             _jogo.Digita("myth_chefe", 0.2f);
-            Assert.Contains("Nenhuma corrida mítica onde você está.", Hud.Skip(n0));
+            Assert.Contains("Nenhuma corrida mítica onde você está.", Hud.Skip(antes));
             Corrida r = Comeca(2);
             Vai(r.Entrada);
             _jogo.Digita("myth_chefe", 0.2f);
@@ -197,10 +197,10 @@ namespace DorsaRo.Tests
             Assert.Equal(4, Encerra(r));
             Assert.DoesNotContain(r, Servidor_.Ativas);
             Assert.Null(Cliente.Em(r.Pos));
-            int n0 = Console.instance.m_chatBuffer.Count;
+            int antes = Console.instance.m_chatBuffer.Count;
             _jogo.Digita("myth_estado", 0.2f);
-            Assert.Contains($"[Míticas] {Servidor_.Ativas.Count} corrida(s) ativa(s)", string.Join("\n", Console.instance.m_chatBuffer.Skip(n0)));
-            Assert.DoesNotContain("Terras Nebulosas +4", string.Join("\n", Console.instance.m_chatBuffer.Skip(n0)));
+            Assert.Contains($"[Míticas] {Servidor_.Ativas.Count} corrida(s) ativa(s)", string.Join("\n", Console.instance.m_chatBuffer.Skip(antes)));
+            Assert.DoesNotContain("Terras Nebulosas +4", string.Join("\n", Console.instance.m_chatBuffer.Skip(antes)));
         }
 
         // Dentro da corrida os monstros escalam (vida, dano no jogador, faccao do chefe) e voltam ao fim; chefe do Fenvelor sai.
